@@ -1,0 +1,7 @@
+namespace RenroRix.PlanaryAutoCAD.PluginCommands.Common.Licensing
+{
+    public class SettingsFile
+    {
+        public string LicenseKey { get; set; }
+    }
+}

@@ -1,0 +1,74 @@
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Geometry;
+using System.Collections.Generic;
+using StringDecoding;
+
+namespace 꽗
+{
+    /// <summary>
+    /// Holds a picked hatch with its boundary curve, object ids and transform. The constructor
+    /// keeps the given references.
+    /// </summary>
+    public class HatchSelection
+    {
+        public string Name { get; set; }
+
+        public string Description { get; set; }
+
+        public List<long> Ids { get; set; }
+
+        public Hatch Hatch { get; set; }
+
+        public Curve Boundary { get; set; }
+
+        public Matrix3d Transform { get; set; }
+
+        public HatchSelection(string name, string description, List<long> ids, Hatch hatch, Curve boundary, Matrix3d transform)
+        {
+            this.Name = name;
+            this.Description = description;
+            this.Ids = ids;
+            this.Hatch = hatch;
+            this.Boundary = boundary;
+            this.Transform = transform;
+        }
+
+        /// <summary>
+        /// This overload and the hatch overload follow the same rule. Null fails without a message,
+        /// and erased fails with its own editor message, so the user can tell which part was
+        /// erased.
+        /// </summary>
+        public static bool IsValid(Curve curve, Editor editor)
+        {
+            if (curve == null)
+            {
+                return false;
+            }
+
+            if (curve.IsErased)
+            {
+                editor.WriteMessage(StringTable.꽑());
+                return false;
+            }
+
+            return true;
+        }
+
+        public static bool IsValid(Hatch hatch, Editor editor)
+        {
+            if (hatch == null) {
+                return false;
+            }
+
+            if (hatch.IsErased)
+            {
+                editor.WriteMessage(StringTable.꼦());
+                return false;
+            }
+
+            return true;
+        }
+    }
+}

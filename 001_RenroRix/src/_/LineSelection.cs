@@ -1,0 +1,55 @@
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Geometry;
+using System.Collections.Generic;
+using StringDecoding;
+
+namespace 꽗
+{
+    /// <summary>
+    /// Holds a picked line with its object ids and transform. The constructor keeps the given list
+    /// and line references.
+    /// </summary>
+    public class LineSelection
+    {
+        public string Name { get; set; }
+
+        public string Description { get; set; }
+
+        public List<long> Ids { get; set; }
+
+        public Line Line { get; set; }
+
+        public Matrix3d Transform { get; set; }
+
+        public LineSelection(string name, string description, List<long> ids, Line line, Matrix3d transform)
+        {
+            this.Name = name;
+            this.Description = description;
+            this.Ids = ids;
+            this.Line = line;
+            this.Transform = transform;
+        }
+
+        /// <summary>
+        /// A null line fails silently. An erased line fails and writes a message to the editor, so
+        /// callers need not report it again.
+        /// </summary>
+        public static bool IsValid(Line line, Editor editor)
+        {
+            if (line == null)
+            {
+                return false;
+            }
+
+            if (line.IsErased)
+            {
+                editor.WriteMessage(StringTable.꽩());
+                return false;
+            }
+
+            return true;
+        }
+    }
+}
