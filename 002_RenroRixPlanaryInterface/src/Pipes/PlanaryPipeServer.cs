@@ -213,6 +213,7 @@ namespace RenroRix.PlanaryInterface.Pipes
             Connection?.DisposeAsync();
             Server.DisposeAsync();
             // Cleared so messages handled after shutdown no longer reach these handlers.
+            this.ComponentPicked = null;
             this.ComponentDeleted = null;
             this.ComponentsSelected = null;
             this.PlanaryLoaded = null;
@@ -224,6 +225,7 @@ namespace RenroRix.PlanaryInterface.Pipes
             this.Import2DMapRequested = null;
             this.DuplicateFilledRegionsRequested = null;
             this.SyncWithLinkedElementRequested = null;
+            this.TopographyRequested = null;
         }
 
         /// <summary>
