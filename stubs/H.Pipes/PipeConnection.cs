@@ -50,13 +50,18 @@ namespace H.Pipes
         }
 
         /// <summary>
-        /// Closes the pipe; the read loop then ends and raises Disconnected once.
+        /// Closes the pipe once the writes under way are done; the read loop then ends and raises
+        /// Disconnected once.
         /// </summary>
-        public Task StopAsync()
+        public async Task StopAsync()
         {
             stopped = true;
+            await writeLock.WaitAsync().ConfigureAwait(false);
             stream.Dispose();
-            return readTask ?? Task.CompletedTask;
+            if (readTask != null)
+            {
+                await readTask.ConfigureAwait(false);
+            }
         }
 
         public Task DisposeAsync()

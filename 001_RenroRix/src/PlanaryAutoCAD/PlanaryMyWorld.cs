@@ -6,8 +6,6 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Internal;
 using Autodesk.AutoCAD.Runtime;
-using RenroRix.PlanaryAutoCAD.Common.CustomException;
-using RenroRix.PlanaryAutoCAD.Common.JsonHelper;
 using RenroRix.PlanaryAutoCAD.Common.Licensing;
 using RenroRix.PlanaryAutoCAD.Common.Licensing.Pojo;
 using RenroRix.PlanaryInterface;
@@ -36,6 +34,7 @@ using Process = System.Diagnostics.Process;
 using Rectangle = System.Drawing.Rectangle;
 using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
 using Window = Autodesk.AutoCAD.Windows.Window;
+using 꽗;
 
 namespace PlanaryAutoCAD
 {
@@ -67,8 +66,8 @@ namespace PlanaryAutoCAD
         private bool blockEditor;
         private bool eraseCommandActive;
         private object PlanaryThreadLock = new object();
-        private List<PlanaryFilledRegionInquiry> PlanaryFilledRegions = new List<PlanaryFilledRegionInquiry>();
-        private List<PlanaryLineInquiry> PlanaryLines = new List<PlanaryLineInquiry>();
+        private List<HatchSelection> PlanaryFilledRegions = new List<HatchSelection>();
+        private List<LineSelection> PlanaryLines = new List<LineSelection>();
 
         #endregion
 
@@ -108,11 +107,11 @@ namespace PlanaryAutoCAD
         /// <param name="e"></param>
         private void Editor_CommandEnded(object sender, CommandEventArgs e)
         {
-            List<PlanaryFilledRegionInquiry> filledRegionMarkedForDeletion = new List<PlanaryFilledRegionInquiry>();
-            List<PlanaryLineInquiry> lineMarkedForDeletion = new List<PlanaryLineInquiry>();
+            List<HatchSelection> filledRegionMarkedForDeletion = new List<HatchSelection>();
+            List<LineSelection> lineMarkedForDeletion = new List<LineSelection>();
             try
             {
-                // Iterate through PlanaryFilledRegionInquiry keep sync with AutoCAD.
+                // Iterate through HatchSelection keep sync with AutoCAD.
                 if (e.GlobalCommandName == StringTable.CommandPURGE()
                     || e.GlobalCommandName == StringTable.CommandAE()
                     || e.GlobalCommandName == StringTable.CommandDBCONNECTMANAGER())
@@ -129,7 +128,7 @@ namespace PlanaryAutoCAD
                             }
                             else
                             {
-                                element = planaryFilledRegionInquiry.Curve;
+                                element = planaryFilledRegionInquiry.Boundary;
                             }
                             var ObjId = FindObjectId(element.ObjectId);
                             if (ObjId == default(ObjectId))
@@ -148,12 +147,12 @@ namespace PlanaryAutoCAD
                                     if (element is Curve)
                                     {
                                         Curve curve = tr.GetObject(ObjId, OpenMode.ForRead) as Curve;
-                                        planaryFilledRegionInquiry.UpdateCurve(curve);
+                                        planaryFilledRegionInquiry.Boundary = curve;
                                     }
                                     else if (element is Hatch)
                                     {
                                         Hatch hatch = tr.GetObject(ObjId, OpenMode.ForRead) as Hatch;
-                                        planaryFilledRegionInquiry.UpdateHatch(hatch);
+                                        planaryFilledRegionInquiry.Hatch = hatch;
                                     }
                                 }
                                 catch (System.Exception exception)
@@ -170,7 +169,7 @@ namespace PlanaryAutoCAD
                         }
                         #endregion
                         #region Lines
-                        // Iterate through PlanaryLineInquiry keep sync with AutoCAD
+                        // Iterate through LineSelection keep sync with AutoCAD
                         foreach (var planaryLineInquiry in PlanaryLines)
                         {
                             var ObjId = FindObjectId(planaryLineInquiry.Line.ObjectId);
@@ -184,7 +183,7 @@ namespace PlanaryAutoCAD
                                 try
                                 {
                                     var line = tr.GetObject(ObjId, OpenMode.ForRead) as Line;
-                                    planaryLineInquiry.UpdateLine(line);
+                                    planaryLineInquiry.Line = line;
                                 }
                                 catch (System.Exception exception)
                                 {
@@ -210,27 +209,27 @@ namespace PlanaryAutoCAD
                 // service is told which ids went away.
                 filledRegionMarkedForDeletion.AddRange(PlanaryFilledRegions.Where(fillRegion =>
                     (fillRegion.Hatch != null && fillRegion.Hatch.IsErased)
-                    || (fillRegion.Curve != null && fillRegion.Curve.IsErased)).ToList());
+                    || (fillRegion.Boundary != null && fillRegion.Boundary.IsErased)).ToList());
                 PlanaryFilledRegions = PlanaryFilledRegions.Where(fillRegion =>
                     (fillRegion.Hatch != null && !fillRegion.Hatch.IsErased)
-                    || (fillRegion.Curve != null && !fillRegion.Curve.IsErased)).ToList();
+                    || (fillRegion.Boundary != null && !fillRegion.Boundary.IsErased)).ToList();
                 if (filledRegionMarkedForDeletion.Count > 0)
                 {
-                    notificationTexts.AddRange(filledRegionMarkedForDeletion.Select(filledRegion => filledRegion.PlanaryId).ToList());
+                    notificationTexts.AddRange(filledRegionMarkedForDeletion.Select(filledRegion => filledRegion.Description).ToList());
                 }
 
                 lineMarkedForDeletion.AddRange(PlanaryLines.Where(lineInquiry => lineInquiry.Line.IsErased).ToList());
                 PlanaryLines = PlanaryLines.Where(lineInquiry => !lineInquiry.Line.IsErased).ToList();
                 if (lineMarkedForDeletion.Count > 0)
                 {
-                    notificationTexts.AddRange(lineMarkedForDeletion.Select(line => line.PlanaryId).ToList());
+                    notificationTexts.AddRange(lineMarkedForDeletion.Select(line => line.Description).ToList());
                 }
 
                 if (notificationTexts.Count > 0)
                 {
                     // Deletions are sent before the rebuild, so the rebuild snapshot no longer
                     // contains them.
-                    planaryService.Notify(notificationTexts);
+                    planaryService.SendFilledRegionsDeleted(notificationTexts);
                 }
 
                 Rebuild_PlanaryMyWorld();
@@ -254,20 +253,20 @@ namespace PlanaryAutoCAD
                 Entity entity;
                 if (filledRegionInquiry.Hatch == null)
                 {
-                    entity = filledRegionInquiry.Curve;
+                    entity = filledRegionInquiry.Boundary;
                 }
                 else
                 {
                     entity = filledRegionInquiry.Hatch;
                 }
 
-                filledRegionInquiry.UpdateBlockMatrix(CalculateOffset(entity, filledRegionInquiry.BlockIds));
+                filledRegionInquiry.Transform = CalculateOffset(entity, filledRegionInquiry.Ids);
             }
 
             var filledRegions = PlanaryFilledRegions.Select(ConvertToPlanaryFilledRegion).ToList();
             foreach (var lineInquiry in PlanaryLines)
             {
-                lineInquiry.UpdateBlockMatrix(CalculateOffset(lineInquiry.Line, lineInquiry.BlockIds));
+                lineInquiry.Transform = CalculateOffset(lineInquiry.Line, lineInquiry.Ids);
             }
             var lines = PlanaryLines.Select(ConvertToPlanaryLine).ToList();
 
@@ -284,7 +283,7 @@ namespace PlanaryAutoCAD
                 planaryFilledRegionUpdateRequest.ExternalAppMarkerLocation = new PlanaryPoint() { X = Marker.Position.X, Y = Marker.Position.Y };
             }
 
-            planaryService.Notify(planaryFilledRegionUpdateRequest);
+            planaryService.SendFilledRegionsModified(planaryFilledRegionUpdateRequest);
         }
 
         /// <summary>
@@ -344,17 +343,17 @@ namespace PlanaryAutoCAD
         /// Updates the entry's block ids and converts the line ends using its block matrix and the
         /// current UCS. Only X and Y are kept.
         /// </summary>
-        public PlanaryLine ToPlanaryLine(PlanaryLineInquiry lineInquiry, List<long> blockIds)
+        public PlanaryLine ToPlanaryLine(LineSelection lineInquiry, List<long> blockIds)
         {
             PlanaryLine planaryLine = new PlanaryLine();
-            lineInquiry.UpdateBlockIds(blockIds);
+            lineInquiry.Ids = blockIds;
             Point3d startPoint = lineInquiry.Line.StartPoint;
-            Point3d startPointNcs = startPoint.TransformBy(AutoCadDocument.Editor.CurrentUserCoordinateSystem.PreMultiplyBy(lineInquiry.Matrix3d));
+            Point3d startPointNcs = startPoint.TransformBy(AutoCadDocument.Editor.CurrentUserCoordinateSystem.PreMultiplyBy(lineInquiry.Transform));
             planaryLine.StartPoint = new PlanaryPoint() { X = startPointNcs.X, Y = startPointNcs.Y };
             Point3d endPoint = lineInquiry.Line.EndPoint;
-            Point3d endPointNcs = endPoint.TransformBy(AutoCadDocument.Editor.CurrentUserCoordinateSystem.PreMultiplyBy(lineInquiry.Matrix3d));
+            Point3d endPointNcs = endPoint.TransformBy(AutoCadDocument.Editor.CurrentUserCoordinateSystem.PreMultiplyBy(lineInquiry.Transform));
             planaryLine.EndPoint = new PlanaryPoint() { X = endPointNcs.X, Y = endPointNcs.Y };
-            planaryLine.PlanaryId = lineInquiry.PlanaryId;
+            planaryLine.PlanaryId = lineInquiry.Description;
             planaryLine.ElementId = lineInquiry.Line.Handle.Value;
             planaryLine.AutoCADBlockIds = blockIds;
             return planaryLine;
@@ -390,13 +389,13 @@ namespace PlanaryAutoCAD
                     }
                     tr.Commit();
                 }
-                if (!PlanaryLineInquiry.CheckHatchOverlap(selectedLine, AutoCadDocument.Editor))
+                if (!LineSelection.IsValid(selectedLine, AutoCadDocument.Editor))
                 {
                     promptNestedEntityResult = Editor.GetNestedEntity(options);
                     continue;
                 }
                 var existingLine = PlanaryLines.Where(planaryLineInquiry =>
-                    planaryLineInquiry.Line.Id == selectedLine.Id && expectedPlanaryTabId == planaryLineInquiry.PlanaryTabId
+                    planaryLineInquiry.Line.Id == selectedLine.Id && expectedPlanaryTabId == planaryLineInquiry.Name
                 ).FirstOrDefault();
                 if (existingLine != null)
                 {
@@ -500,25 +499,25 @@ namespace PlanaryAutoCAD
 
                 //Locate all filled region referenced by PlanaryMyWorld
                 var filledRegionIds = PlanaryFilledRegions.Where(planaryFilledRegionInquiry =>
-                    planaryFilledRegionInquiry.BlockIds.Contains(e.DBObject.Handle.Value)
+                    planaryFilledRegionInquiry.Ids.Contains(e.DBObject.Handle.Value)
                     && (
-                    filledRegion.Contains<Curve>(planaryFilledRegionInquiry.Curve)
+                    filledRegion.Contains<Curve>(planaryFilledRegionInquiry.Boundary)
                     || filledRegionHatches.Contains(planaryFilledRegionInquiry.Hatch)
-                    )).Select(item => item.PlanaryId).ToList();
-                PlanaryFilledRegions = PlanaryFilledRegions.Where(planaryFilledRegionInquiry => !filledRegionIds.Contains(planaryFilledRegionInquiry.PlanaryId)).ToList();
+                    )).Select(item => item.Description).ToList();
+                PlanaryFilledRegions = PlanaryFilledRegions.Where(planaryFilledRegionInquiry => !filledRegionIds.Contains(planaryFilledRegionInquiry.Description)).ToList();
 
                 //Locate all lines referenced by PlanaryMyWorld
                 var lineIds = PlanaryLines.Where(planaryLineInquiry =>
-                    planaryLineInquiry.BlockIds.Contains(e.DBObject.Handle.Value)
+                    planaryLineInquiry.Ids.Contains(e.DBObject.Handle.Value)
                     && lines.Contains(planaryLineInquiry.Line)
-                ).Select(item => item.PlanaryId).ToList();
-                PlanaryLines = PlanaryLines.Where(planaryLineInquiry => !lineIds.Contains(planaryLineInquiry.PlanaryId)).ToList();
+                ).Select(item => item.Description).ToList();
+                PlanaryLines = PlanaryLines.Where(planaryLineInquiry => !lineIds.Contains(planaryLineInquiry.Description)).ToList();
 
                 var totalRemovePlanaryIds = new List<String>();
                 totalRemovePlanaryIds.AddRange(filledRegionIds);
                 totalRemovePlanaryIds.AddRange(lineIds);
 
-                this.planaryService.Notify(totalRemovePlanaryIds);
+                this.planaryService.SendFilledRegionsDeleted(totalRemovePlanaryIds);
             }
 
         }
@@ -551,15 +550,15 @@ namespace PlanaryAutoCAD
                 // database. They are removed and reported as deleted before the modified object is
                 // examined.
                 List<string> idsOnStartUpdate = PlanaryFilledRegions.Where(planaryFilledRegionInquiry =>
-                    (planaryFilledRegionInquiry.Curve != null && planaryFilledRegionInquiry.Curve.Id.IsNull)
+                    (planaryFilledRegionInquiry.Boundary != null && planaryFilledRegionInquiry.Boundary.Id.IsNull)
                     || (planaryFilledRegionInquiry.Hatch != null && planaryFilledRegionInquiry.Hatch.Id.IsNull)
-                    ).Select(item => item.PlanaryId).ToList();
+                    ).Select(item => item.Description).ToList();
                 markedForDeletion.AddRange(idsOnStartUpdate);
-                PlanaryFilledRegions = PlanaryFilledRegions.Where(planaryFilledRegionInquiry => !idsOnStartUpdate.Contains(planaryFilledRegionInquiry.PlanaryId)).ToList();
+                PlanaryFilledRegions = PlanaryFilledRegions.Where(planaryFilledRegionInquiry => !idsOnStartUpdate.Contains(planaryFilledRegionInquiry.Description)).ToList();
 
-                List<string> idsOnLineStartUpdate = PlanaryLines.Where(planaryLineInquiry => planaryLineInquiry.Line.Id.IsNull).Select(item => item.PlanaryId).ToList();
+                List<string> idsOnLineStartUpdate = PlanaryLines.Where(planaryLineInquiry => planaryLineInquiry.Line.Id.IsNull).Select(item => item.Description).ToList();
                 markedForDeletion.AddRange(idsOnLineStartUpdate);
-                PlanaryLines = PlanaryLines.Where(planaryLineInquiry => !idsOnLineStartUpdate.Contains(planaryLineInquiry.PlanaryId)).ToList();
+                PlanaryLines = PlanaryLines.Where(planaryLineInquiry => !idsOnLineStartUpdate.Contains(planaryLineInquiry.Description)).ToList();
 
                 var filledRegions = new List<Polyline>();
                 var lineMarkedForDeletion = new List<Line>();
@@ -570,20 +569,20 @@ namespace PlanaryAutoCAD
                     {
                         Polyline = (Polyline)e.DBObject,
                         FilledRegionInquiry = PlanaryFilledRegions.Where(planaryFilledRegionInquiry =>
-                            planaryFilledRegionInquiry.Curve == (Polyline)e.DBObject
+                            planaryFilledRegionInquiry.Boundary == (Polyline)e.DBObject
                         ).FirstOrDefault()
                     };
                     // A tracked polyline that fails the hatch overlap check is dropped and
                     // reported. Untracked polylines still pass through, and are ignored below
                     // because no entry matches them.
                     if (targetFilledRegion.FilledRegionInquiry != null
-                        && !PlanaryFilledRegionInquiry.CheckHatchOverlap(targetFilledRegion.Polyline, AutoCadDocument.Editor))
+                        && !HatchSelection.IsValid(targetFilledRegion.Polyline, AutoCadDocument.Editor))
                     {
                         PlanaryFilledRegions = PlanaryFilledRegions.Where(planaryFilledRegionInquiry =>
                             planaryFilledRegionInquiry != targetFilledRegion.FilledRegionInquiry
                         ).ToList();
 
-                        markedForDeletion.Add(targetFilledRegion.FilledRegionInquiry.PlanaryId);
+                        markedForDeletion.Add(targetFilledRegion.FilledRegionInquiry.Description);
                     }
                     else
                     {
@@ -602,13 +601,13 @@ namespace PlanaryAutoCAD
 
                     };
                     if (targetFilledRegionHatch.FilledRegionInquiry != null
-                        && !PlanaryFilledRegionInquiry.CheckHatchOverlap(targetFilledRegionHatch.Hatch, AutoCadDocument.Editor))
+                        && !HatchSelection.IsValid(targetFilledRegionHatch.Hatch, AutoCadDocument.Editor))
                     {
                         PlanaryFilledRegions = PlanaryFilledRegions.Where(planaryFilledRegionInquiry =>
                             planaryFilledRegionInquiry != targetFilledRegionHatch.FilledRegionInquiry
                         ).ToList();
 
-                        markedForDeletion.Add(targetFilledRegionHatch.FilledRegionInquiry.PlanaryId);
+                        markedForDeletion.Add(targetFilledRegionHatch.FilledRegionInquiry.Description);
                     }
                     else
                     {
@@ -626,13 +625,13 @@ namespace PlanaryAutoCAD
                         ).FirstOrDefault()
                     };
                     if (targetLine.LineInquiry != null
-                        && !PlanaryLineInquiry.CheckHatchOverlap(targetLine.Line, AutoCadDocument.Editor))
+                        && !LineSelection.IsValid(targetLine.Line, AutoCadDocument.Editor))
                     {
                         PlanaryLines = PlanaryLines.Where(planaryLineInquiry =>
                             planaryLineInquiry != targetLine.LineInquiry
                         ).ToList();
 
-                        markedForDeletion.Add(targetLine.LineInquiry.PlanaryId);
+                        markedForDeletion.Add(targetLine.LineInquiry.Description);
                     }
                     else
                     {
@@ -656,30 +655,30 @@ namespace PlanaryAutoCAD
                 foreach (var filledRegion in filledRegions)
                 {
                     var fillRegionInquiry = PlanaryFilledRegions.Where(planaryFilledRegionInquiry =>
-                        planaryFilledRegionInquiry.Curve == filledRegion
+                        planaryFilledRegionInquiry.Boundary == filledRegion
                     ).FirstOrDefault();
                     if (fillRegionInquiry != null)
                     {
                         //Compound object transformation support for AE-INF blocks.
                         if (
                         blockReferenceMatrix != default(Matrix3d) &&
-                        fillRegionInquiry.BlockIds.Contains(e.DBObject.Handle.Value)
+                        fillRegionInquiry.Ids.Contains(e.DBObject.Handle.Value)
                        )
                         {
-                            fillRegionInquiry.UpdateBlockMatrix(blockReferenceMatrix);
+                            fillRegionInquiry.Transform = blockReferenceMatrix;
                         }
                         else
                         {
-                            fillRegionInquiry.UpdateBlockMatrix(CalculateOffset(fillRegionInquiry.Curve, fillRegionInquiry.BlockIds));
+                            fillRegionInquiry.Transform = CalculateOffset(fillRegionInquiry.Boundary, fillRegionInquiry.Ids);
                         }
 
-                        if (!PlanaryFilledRegionInquiry.CheckHatchOverlap(fillRegionInquiry.Curve, AutoCadDocument.Editor))
+                        if (!HatchSelection.IsValid(fillRegionInquiry.Boundary, AutoCadDocument.Editor))
                         {
                             PlanaryFilledRegions = PlanaryFilledRegions.Where(planaryFilledRegionInquiry =>
                                     planaryFilledRegionInquiry != fillRegionInquiry
                             ).ToList();
 
-                            markedForDeletion.Add(fillRegionInquiry.PlanaryId);
+                            markedForDeletion.Add(fillRegionInquiry.Description);
                         }
                         else
                         {
@@ -697,23 +696,23 @@ namespace PlanaryAutoCAD
                         //Compound object transformation support for AE-INF blocks.
                         if (
                         blockReferenceMatrix != default(Matrix3d) &&
-                        fillRegionInquiry.BlockIds.Contains(e.DBObject.Handle.Value)
+                        fillRegionInquiry.Ids.Contains(e.DBObject.Handle.Value)
                        )
                         {
-                            fillRegionInquiry.UpdateBlockMatrix(blockReferenceMatrix);
+                            fillRegionInquiry.Transform = blockReferenceMatrix;
                         }
                         else
                         {
-                            fillRegionInquiry.UpdateBlockMatrix(CalculateOffset(filledRegionHatch, fillRegionInquiry.BlockIds));
+                            fillRegionInquiry.Transform = CalculateOffset(filledRegionHatch, fillRegionInquiry.Ids);
                         }
 
-                        if (!PlanaryFilledRegionInquiry.CheckHatchOverlap(fillRegionInquiry.Hatch, AutoCadDocument.Editor))
+                        if (!HatchSelection.IsValid(fillRegionInquiry.Hatch, AutoCadDocument.Editor))
                         {
                             PlanaryFilledRegions = PlanaryFilledRegions.Where(planaryFilledRegionInquiry =>
                                     planaryFilledRegionInquiry != fillRegionInquiry
                                 ).ToList();
 
-                            markedForDeletion.Add(fillRegionInquiry.PlanaryId);
+                            markedForDeletion.Add(fillRegionInquiry.Description);
                         }
                         else
                         {
@@ -726,9 +725,9 @@ namespace PlanaryAutoCAD
                 // and erased.
                 PlanaryFilledRegions = PlanaryFilledRegions.Where(planaryFilledRegionInquiry =>
                     !(
-                    planaryFilledRegionInquiry.Curve != null
-                    && planaryFilledRegionInquiry.Curve.Id.IsNull
-                    && planaryFilledRegionInquiry.Curve.IsErased
+                    planaryFilledRegionInquiry.Boundary != null
+                    && planaryFilledRegionInquiry.Boundary.Id.IsNull
+                    && planaryFilledRegionInquiry.Boundary.IsErased
                     && planaryFilledRegionInquiry.Hatch != null
                     && planaryFilledRegionInquiry.Hatch.Id.IsNull
                     && planaryFilledRegionInquiry.Hatch.IsErased
@@ -747,20 +746,20 @@ namespace PlanaryAutoCAD
                         blockReferenceMatrix != default(Matrix3d)
                        )
                         {
-                            lineInquiry.UpdateBlockMatrix(blockReferenceMatrix);
+                            lineInquiry.Transform = blockReferenceMatrix;
                         }
                         else
                         {
-                            lineInquiry.UpdateBlockMatrix(CalculateOffset(lineInquiry.Line, lineInquiry.BlockIds));
+                            lineInquiry.Transform = CalculateOffset(lineInquiry.Line, lineInquiry.Ids);
                         }
 
-                        if (!PlanaryLineInquiry.CheckHatchOverlap(lineInquiry.Line, AutoCadDocument.Editor))
+                        if (!LineSelection.IsValid(lineInquiry.Line, AutoCadDocument.Editor))
                         {
                             PlanaryLines = PlanaryLines.Where(planaryLineInquiry =>
                                     planaryLineInquiry.Line != lineInquiry.Line
                             ).ToList();
 
-                            markedForDeletion.Add(lineInquiry.PlanaryId);
+                            markedForDeletion.Add(lineInquiry.Description);
                         }
                         else
                         {
@@ -791,11 +790,11 @@ namespace PlanaryAutoCAD
                     {
                         planaryFilledRegionUpdateRequest.ExternalAppMarkerLocation = new PlanaryPoint() { X = Marker.Position.X, Y = Marker.Position.Y };
                     }
-                    planaryService.Notify(planaryFilledRegionUpdateRequest);
+                    planaryService.SendFilledRegionsModified(planaryFilledRegionUpdateRequest);
                 }
                 if (markedForDeletion.Count > 0)
                 {
-                    planaryService.Notify(markedForDeletion);
+                    planaryService.SendFilledRegionsDeleted(markedForDeletion);
                 }
 
             }
@@ -805,14 +804,14 @@ namespace PlanaryAutoCAD
             }
         }
 
-        private PlanaryFilledRegion ConvertToPlanaryFilledRegion(PlanaryFilledRegionInquiry inquiry)
+        private PlanaryFilledRegion ConvertToPlanaryFilledRegion(HatchSelection inquiry)
         {
-            return ConvertToPlanaryFilledRegion(inquiry.PlanaryId, inquiry.Curve, inquiry.Hatch, inquiry.Matrix3d, inquiry.BlockIds);
+            return ConvertToPlanaryFilledRegion(inquiry.Description, inquiry.Boundary, inquiry.Hatch, inquiry.Transform, inquiry.Ids);
         }
 
-        private PlanaryLine ConvertToPlanaryLine(PlanaryLineInquiry inquiry)
+        private PlanaryLine ConvertToPlanaryLine(LineSelection inquiry)
         {
-            return ToPlanaryLine(inquiry, inquiry.BlockIds);
+            return ToPlanaryLine(inquiry, inquiry.Ids);
         }
 
         private PlanaryFilledRegion ConvertToPlanaryFilledRegion(string planaryId, Curve curve, Hatch hatch, Matrix3d matrix3d, List<long> blockIds)
@@ -1118,7 +1117,7 @@ namespace PlanaryAutoCAD
                     }
                     tr.Commit();
                 }
-                if (selectedCurve != null && !PlanaryFilledRegionInquiry.CheckHatchOverlap(selectedCurve, AutoCadDocument.Editor))
+                if (selectedCurve != null && !HatchSelection.IsValid(selectedCurve, AutoCadDocument.Editor))
                 {
                     promptNestedEntityResult = Editor.GetNestedEntity(options);
                     continue;
@@ -1126,13 +1125,13 @@ namespace PlanaryAutoCAD
                 Hatch selectedHatch = foundHatch;
                 var existingFilledRegion = PlanaryFilledRegions.Where(planaryFilledRegionInquiry =>
                     (selectedCurve != null
-                    && selectedCurve == planaryFilledRegionInquiry.Curve
-                    && expectedPlanaryTabId == planaryFilledRegionInquiry.PlanaryTabId
-                    && selectedBlockIds.SequenceEqual(planaryFilledRegionInquiry.BlockIds))
+                    && selectedCurve == planaryFilledRegionInquiry.Boundary
+                    && expectedPlanaryTabId == planaryFilledRegionInquiry.Name
+                    && selectedBlockIds.SequenceEqual(planaryFilledRegionInquiry.Ids))
                     || (selectedHatch != null
                     && selectedHatch == planaryFilledRegionInquiry.Hatch
-                    && expectedPlanaryTabId == planaryFilledRegionInquiry.PlanaryTabId
-                    && selectedBlockIds.SequenceEqual(planaryFilledRegionInquiry.BlockIds))
+                    && expectedPlanaryTabId == planaryFilledRegionInquiry.Name
+                    && selectedBlockIds.SequenceEqual(planaryFilledRegionInquiry.Ids))
                 ).FirstOrDefault();
                 if (existingFilledRegion != null)
                 {
@@ -1456,7 +1455,7 @@ namespace PlanaryAutoCAD
                 return LengthUnit.Kilometer;
 
             MessageBox.Show(StringTable.Error007());
-            return LengthUnit.Undefined;
+            return default(LengthUnit);
         }
         /// <summary>
         /// Returns the first model-space block reference named as the marker, or null.
@@ -1645,11 +1644,11 @@ namespace PlanaryAutoCAD
             this.PlanaryFilledRegions.Clear();
             this.PlanaryLines.Clear();
             this.AutoCadDocument.CommandEnded -= this.Editor_CommandEnded;
-            this.AutoCadDocument.BeginDocumentClose -= this.CurrentDocument_BeginDocumentClose;
+            this.AutoCadDocument.BeginDocumentClose -= this.InitPlanaryMyWorld;
             this.AutoCadDocument.Database.ObjectModified -= this.CurrentDatabase_ObjectModified;
             this.AutoCadDocument.Database.ObjectErased -= this.CurrentDatabase_ObjectErased;
             this.AutoCadDocument.Database.BeginDeepCloneTranslation -= this.Database_BeginDeepCloneTranslation;
-            ListenAEINFEvent.UnloadAssemblies();
+            AssemblyResolver.Unregister();
             Thread thread1 = new Thread(delegate ()
             {
                 lock (this.PlanaryThreadLock)
@@ -1658,9 +1657,9 @@ namespace PlanaryAutoCAD
                     {
                         if (notifyExitToServer)
                         {
-                            planaryService.NotifyExternalAppClosing();
+                            planaryService.SendClosePlanary();
                         }
-                        planaryService.Dispose();
+                        planaryService.Shutdown();
                         planaryService = null;
                     }
                 }
@@ -1734,8 +1733,8 @@ namespace PlanaryAutoCAD
                     PlanaryLine line = null;
                     foreach (PickComponentAction pickAction in request.PickActions)
                     {
-                        PlanaryFilledRegionInquiry filledRegionInquiry = null;
-                        PlanaryLineInquiry lineInquiry = null;
+                        HatchSelection filledRegionInquiry = null;
+                        LineSelection lineInquiry = null;
                         List<long> blockIds = new List<long>();
                         Hatch hatch = null;
                         Matrix3d blockMatrix = Matrix3d.Identity;
@@ -1745,10 +1744,10 @@ namespace PlanaryAutoCAD
                             Entity entity = null;
                             switch (pickAction.Type)
                             {
-                                case PickComponentType.FilledRegion:
-                                case PickComponentType.Polygon:
-                                case PickComponentType.Hatch:
-                                case PickComponentType.Line:
+                                case PickComponentType.Site:
+                                case PickComponentType.BuildingPart:
+                                case PickComponentType.Land:
+                                case PickComponentType.AngularPlane:
                                     entity = ExtractBlockEntity(pickAction.ElementId.Value);
                                     break;
                             }
@@ -1766,12 +1765,12 @@ namespace PlanaryAutoCAD
                                 }
                                 if (entity is Circle || entity is Polyline || hatch != null)
                                 {
-                                    filledRegionInquiry = new PlanaryFilledRegionInquiry(pickAction.PlanaryTabId, pickAction.PlanaryComponentId, blockIds, hatch, entity as Curve, blockMatrix);
+                                    filledRegionInquiry = new HatchSelection(pickAction.PlanaryTabId, pickAction.PlanaryComponentId, blockIds, hatch, entity as Curve, blockMatrix);
                                     PlanaryFilledRegions.Add(filledRegionInquiry);
                                 }
                                 if (entity is Line)
                                 {
-                                    lineInquiry = new PlanaryLineInquiry(pickAction.PlanaryTabId, pickAction.PlanaryComponentId, blockIds, entity as Line, blockMatrix);
+                                    lineInquiry = new LineSelection(pickAction.PlanaryTabId, pickAction.PlanaryComponentId, blockIds, entity as Line, blockMatrix);
                                     PlanaryLines.Add(lineInquiry);
                                 }
                                 if (entity is Circle || entity is Polyline || hatch != null)
@@ -1796,21 +1795,21 @@ namespace PlanaryAutoCAD
                             Curve curve = null;
                             switch (pickAction.Type)
                             {
-                                case PickComponentType.FilledRegion:
-                                case PickComponentType.Polygon:
-                                case PickComponentType.Hatch:
+                                case PickComponentType.Site:
+                                case PickComponentType.BuildingPart:
+                                case PickComponentType.Land:
                                     curve = PickCurveForMapping(pickAction.PlanaryTabId, out blockIds, out hatch, out blockMatrix);
                                     if (curve != null || hatch != null)
                                     {
-                                        filledRegionInquiry = new PlanaryFilledRegionInquiry(pickAction.PlanaryTabId, pickAction.PlanaryComponentId, blockIds, hatch, curve, blockMatrix);
+                                        filledRegionInquiry = new HatchSelection(pickAction.PlanaryTabId, pickAction.PlanaryComponentId, blockIds, hatch, curve, blockMatrix);
                                         PlanaryFilledRegions.Add(filledRegionInquiry);
                                     }
                                     break;
-                                case PickComponentType.Line:
+                                case PickComponentType.AngularPlane:
                                     curve = PickLineForMapping(pickAction.PlanaryTabId, out blockIds, out blockMatrix);
                                     if (curve != null)
                                     {
-                                        lineInquiry = new PlanaryLineInquiry(pickAction.PlanaryTabId, pickAction.PlanaryComponentId, blockIds, curve as Line, blockMatrix);
+                                        lineInquiry = new LineSelection(pickAction.PlanaryTabId, pickAction.PlanaryComponentId, blockIds, curve as Line, blockMatrix);
                                         PlanaryLines.Add(lineInquiry);
                                     }
                                     break;
@@ -1845,7 +1844,7 @@ namespace PlanaryAutoCAD
                             response.PickedComponents.Add(pickedComponent);
                         }
                     }
-                    planaryService.Notify(response);
+                    planaryService.SendComponentsPicked(response);
                 }
             };
             uiControl.Invoke(invoker);
@@ -1908,7 +1907,7 @@ namespace PlanaryAutoCAD
                     {
                         configuration.ExternalAppMarkerLocation = new PlanaryPoint() { X = Marker.Position.X, Y = Marker.Position.Y };
                     }
-                    planaryService.Notify(configuration);
+                    planaryService.SendExternalAppConfiguration(configuration);
                 }
             };
             uiControl.Invoke(invoker);
@@ -1932,7 +1931,7 @@ namespace PlanaryAutoCAD
                             GenerateExcel(request, saveFileDialog.FileName);
                         }
                     }
-                    planaryService.NotifyExcelGenerated();
+                    planaryService.SendExportExcelDone();
                 }
             };
             uiControl.Invoke(invoker);
@@ -1945,11 +1944,11 @@ namespace PlanaryAutoCAD
                 lock (PlanaryThreadLock)
                 {
                     PlanaryFilledRegions = PlanaryFilledRegions.Where(planaryFilledRegionInquiry =>
-                        planaryFilledRegionInquiry.PlanaryTabId != request.PlanaryTabId
-                        || !request.DeletedComponentPlanaryIds.Contains(planaryFilledRegionInquiry.PlanaryId)).ToList();
+                        planaryFilledRegionInquiry.Name != request.PlanaryTabId
+                        || !request.DeletedComponentPlanaryIds.Contains(planaryFilledRegionInquiry.Description)).ToList();
                     PlanaryLines = PlanaryLines.Where(planaryLineInquiry =>
-                        planaryLineInquiry.PlanaryTabId != request.PlanaryTabId
-                        || !request.DeletedComponentPlanaryIds.Contains(planaryLineInquiry.PlanaryId)).ToList();
+                        planaryLineInquiry.Name != request.PlanaryTabId
+                        || !request.DeletedComponentPlanaryIds.Contains(planaryLineInquiry.Description)).ToList();
                 }
             };
             uiControl.Invoke(invoker);
@@ -1976,9 +1975,9 @@ namespace PlanaryAutoCAD
                     BringAutoCadToFront();
                     GetIndUnits(AutoCadDocument, out string lengthUnits, out string areaUnits);
                     LengthUnit lengthUnit = GetLinearUnitUnitNet(lengthUnits);
-                    if (lengthUnit == LengthUnit.Undefined)
+                    if (lengthUnit == default(LengthUnit))
                     {
-                        planaryService.NotifyMarkerPlaced();
+                        planaryService.SendMarkerSet();
                         return;
                     }
                     var Editor = ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor;
@@ -1992,14 +1991,14 @@ namespace PlanaryAutoCAD
                             MessageBox.Show(StringTable.UcsNotWorld() + Environment.NewLine
                                 + StringTable.UcsNotWorld2() + Environment.NewLine
                                 + StringTable.UcsNotWorld3(), StringTable.MarkerCaption());
-                            planaryService.NotifyMarkerPlaced();
+                            planaryService.SendMarkerSet();
                             return;
                         }
                         PromptPointOptions promptPointOptions = new PromptPointOptions(StringTable.MarkerPickPoint());
                         promptPointResult = Editor.GetPoint(promptPointOptions);
                         if (promptPointResult.Status != PromptStatus.OK)
                         {
-                            planaryService.NotifyMarkerPlaced();
+                            planaryService.SendMarkerSet();
                             return;
                         }
                         // This flag suppresses the modify and erase handlers while the marker is
@@ -2075,7 +2074,7 @@ namespace PlanaryAutoCAD
                             }
                             tr.Commit();
                         }
-                        planaryService.NotifyMarkerPlaced();
+                        planaryService.SendMarkerSet();
                         PlanaryFilledRegionUpdateRequest planaryFilledRegionUpdateRequest = new PlanaryFilledRegionUpdateRequest();
                         GetIndUnits(AutoCadDocument, out string unitStr, out string areaStr);
                         planaryFilledRegionUpdateRequest.LengthUnits = unitStr;
@@ -2087,7 +2086,7 @@ namespace PlanaryAutoCAD
                         // The marker is looked up again after creation, because the new reference
                         // was not kept after the transaction.
                         planaryFilledRegionUpdateRequest.ExternalAppMarkerLocation = new PlanaryPoint() { X = marker.Position.X, Y = marker.Position.Y };
-                        planaryService.Notify(planaryFilledRegionUpdateRequest);
+                        planaryService.SendFilledRegionsModified(planaryFilledRegionUpdateRequest);
                     }
                     catch (System.Exception exception)
                     {
@@ -2099,7 +2098,7 @@ namespace PlanaryAutoCAD
                         {
                             MessageBox.Show(exception.Message, StringTable.MarkerCaption());
                         }
-                        planaryService.NotifyMarkerPlaced();
+                        planaryService.SendMarkerSet();
                     }
                     finally
                     {
@@ -2365,7 +2364,7 @@ namespace PlanaryAutoCAD
                     {
                         // The service is told that generation finished even when it failed, so the
                         // other side never waits forever.
-                        planaryService.NotifyTopographyGenerated();
+                        planaryService.SendCreateTopographyDone();
                     }
                 }
             };
@@ -2391,7 +2390,7 @@ namespace PlanaryAutoCAD
                 {
                     if (planaryService != null)
                     {
-                        planaryService.Notify(new ExternalAppLicenseStatus() { LicenseKeyInvalid = licenseKeyInvalid });
+                        planaryService.SendLicenseStatus(new ExternalAppLicenseStatus() { LicenseKeyInvalid = licenseKeyInvalid });
                     }
                 }
             }

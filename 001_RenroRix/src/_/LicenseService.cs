@@ -1,9 +1,11 @@
+using RenroRix.PlanaryAutoCAD.Common.Licensing;
 using RenroRix.PlanaryAutoCAD.Common.Licensing.Pojo;
 using RenroRix.PlanaryAutoCAD.PluginCommands.Common.Licensing;
 using Microsoft.Win32;
 using StringDecoding;
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -106,7 +108,7 @@ namespace 꽗
         private void WriteRegistryValue(string name, string data) {
             // Values are encrypted with the default key. The registry path is a fixed prefix plus
             // the product name, so each product keeps its own values.
-            string value = 꼖.꼠(꼖.DefaultKey, data);
+            string value = StringCipher.EncryptToBase64(StringCipher.DefaultKey, data);
             Registry.SetValue(StringTable.꽖() + this.productName, name, value);
         }
 
@@ -117,7 +119,7 @@ namespace 꽗
                 // A value that fails to decrypt reads as null, the same as a missing entry.
                 try
                 {
-                    text = 꼖.꽌(꼖.DefaultKey, value.ToString());
+                    text = StringCipher.DecryptFromBase64(StringCipher.DefaultKey, value.ToString());
                 }
                 catch (ArgumentException )
                 {
@@ -251,7 +253,7 @@ namespace 꽗
         /// <summary>
         /// Blocks until the dialog closes. The trimmed key is returned whatever action was taken.
         /// </summary>
-        public 꽆 ShowActivationDialog(LicenseValidationResult status, string licenseKey, bool allowContinue, out string enteredLicenseKey) {
+        public DialogActionTaken ShowActivationDialog(LicenseValidationResult status, string licenseKey, bool allowContinue, out string enteredLicenseKey) {
             ActivationForm form = new ActivationForm(this.productName, licenseKey, status, allowContinue);
             form.WindowStartupLocation = WindowStartupLocation.CenterScreen;
             form.ShowDialog();
@@ -361,6 +363,14 @@ namespace 꽗
             {
                 MessageBox.Show(StringTable.꼹() + ex.Message + Environment.NewLine + ex.StackTrace);
             }
+        }
+
+        /// <summary>
+        /// Records that the plug-in was unloaded.
+        /// </summary>
+        public void LogUnload()
+        {
+            Trace.TraceInformation("{0} {1} unloaded", this.productName, this.productVersion);
         }
     }
 }

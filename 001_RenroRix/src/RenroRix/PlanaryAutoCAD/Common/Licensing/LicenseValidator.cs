@@ -5,6 +5,7 @@ using System.Threading;
 using RenroRix.PlanaryAutoCAD;
 using RenroRix.PlanaryAutoCAD.Common.Licensing.Pojo;
 using StringDecoding;
+using 꽗;
 
 namespace RenroRix.PlanaryAutoCAD.Common.Licensing {
     public class LicenseValidator {
@@ -12,7 +13,7 @@ namespace RenroRix.PlanaryAutoCAD.Common.Licensing {
         private const double
             KeepAliveMinutes = 2d; // KeepAlive period in minutes
 
-        private static Dictionary<Assembly, PluginLicenseValidator>
+        private static Dictionary<Assembly, LicenseService>
             licenseValidators; // Map from entry assembly to corresponding license validator configured
 
         // KeepAlive thread for floating licenses
@@ -21,13 +22,13 @@ namespace RenroRix.PlanaryAutoCAD.Common.Licensing {
 
         public LicenseValidator(string urlPrefix, Assembly entryAssembly) {
             if (licenseValidators == null) {
-                licenseValidators = new Dictionary<Assembly, PluginLicenseValidator>();
+                licenseValidators = new Dictionary<Assembly, LicenseService>();
             }
 
             if (!licenseValidators.ContainsKey(entryAssembly)) {
                 Version version = entryAssembly.GetName().Version;
                 string releaseMarketVersion = Autodesk.AutoCAD.DatabaseServices.HostApplicationServices.Current.releaseMarketVersion;
-                licenseValidators[entryAssembly] = new PluginLicenseValidator(urlPrefix,
+                licenseValidators[entryAssembly] = new LicenseService(urlPrefix,
                     string.Format(StringTable.VersionFormat(), (object) version.Major, (object) version.Minor,
                         (object) version.Build),
                     releaseMarketVersion);
@@ -50,12 +51,12 @@ namespace RenroRix.PlanaryAutoCAD.Common.Licensing {
             try {
                 string assignedLicenseKey =
                     licenseValidators[entryAssembly]
-                        .GetAssignedLicenseKey();
+                        .GetLicenseKey();
                 if (string.IsNullOrEmpty(assignedLicenseKey)) {
                     licenseValidationResult = LicenseValidationResult.Unset;
                 } else {
                     licenseValidationResult = licenseValidators[entryAssembly]
-                        .ValidateAssignedLicense(assignedLicenseKey, EndUserAction.Login, out dialogRequired, out DateTime? _, out endUserInformation);
+                        .ValidateLicense(assignedLicenseKey, EndUserAction.Login, out dialogRequired, out DateTime? _, out endUserInformation);
                 }
 
                 dialogAction = DialogActionTaken.Activate;
@@ -64,7 +65,7 @@ namespace RenroRix.PlanaryAutoCAD.Common.Licensing {
                        || (dialogAction == DialogActionTaken.Continue
                            && !dialogRequired)) {
                     string updatedKey;
-                    dialogAction = licenseValidators[entryAssembly].ShowUserLicenseError(licenseValidationResult,
+                    dialogAction = licenseValidators[entryAssembly].ShowActivationDialog(licenseValidationResult,
                         assignedLicenseKey,
                         dialogRequired,
                         out updatedKey);
@@ -73,7 +74,7 @@ namespace RenroRix.PlanaryAutoCAD.Common.Licensing {
                         dialogAction ==
                         DialogActionTaken.Cancel)
                         break;
-                    licenseValidationResult = licenseValidators[entryAssembly].ValidateAssignedLicense(updatedKey,
+                    licenseValidationResult = licenseValidators[entryAssembly].ValidateLicense(updatedKey,
                         EndUserAction.Login,
                         out dialogRequired,
                         out DateTime? _,
@@ -86,7 +87,7 @@ namespace RenroRix.PlanaryAutoCAD.Common.Licensing {
                     licenseValidationResult == LicenseValidationResult.MaxSeatsLimitReached ||
                     licenseValidationResult == LicenseValidationResult.MaxFloatingSeatsLimitReached
                     )
-                    licenseValidators[entryAssembly].HandleSuccessfulLogin(assignedLicenseKey);
+                    licenseValidators[entryAssembly].SaveLicenseKey(assignedLicenseKey);
                 LicenseStatus = licenseValidationResult;
             }
             finally {
@@ -114,9 +115,9 @@ namespace RenroRix.PlanaryAutoCAD.Common.Licensing {
                                 return;
                             string assignedLicenseKey =
                                 licenseValidators[entryAssembly]
-                                    .GetAssignedLicenseKey();
+                                    .GetLicenseKey();
                             LicenseValidationResult
-                                licenseValidationResult = licenseValidators[entryAssembly].ValidateAssignedLicense(assignedLicenseKey,
+                                licenseValidationResult = licenseValidators[entryAssembly].ValidateLicense(assignedLicenseKey,
                                     EndUserAction.KeepAlive,
                                     out bool dialogRequired,
                                     out DateTime? expiresOn,
@@ -142,8 +143,8 @@ namespace RenroRix.PlanaryAutoCAD.Common.Licensing {
         public static void ReleaseLicense(Assembly entryAssembly) {
             System.Threading.Thread thread = new System.Threading.Thread(delegate()
             {
-                licenseValidators[entryAssembly].ValidateAssignedLicense(licenseValidators[entryAssembly]
-                        .GetAssignedLicenseKey(),
+                licenseValidators[entryAssembly].ValidateLicense(licenseValidators[entryAssembly]
+                        .GetLicenseKey(),
                     EndUserAction.Logout,
                     out bool _,
                     out DateTime? _,
