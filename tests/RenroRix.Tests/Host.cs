@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -56,30 +57,58 @@ namespace RenroRix.Tests
         }
 
         /// <summary>
+        /// What the command line printed since the user's last answers were given.
+        /// </summary>
+        public static StringWriter Printed { get; private set; } = new StringWriter();
+
+        /// <summary>
         /// The user's next answers at the command line.
         /// </summary>
         public static void Type(params string[] lines)
         {
             Console.SetIn(new StringReader(string.Join("\n", lines) + "\n"));
+            Console.SetOut(Printed = new StringWriter());
         }
 
         /// <summary>
-        /// Presses the button of the next dialog once it shows, after filling its file name.
+        /// How many presses are still waiting for their dialog.
+        /// </summary>
+        public static int Unpressed => Presses.Count;
+
+        private static readonly Queue<(string button, string fileName)> Presses = new Queue<(string, string)>();
+        private static readonly HashSet<Form> Answered = new HashSet<Form>();
+
+        /// <summary>
+        /// Presses the button of the next dialog that shows, after filling its file name.
         /// </summary>
         public static void Press(string button, string fileName = null)
         {
+            Presses.Enqueue((button, fileName));
+            if (Presses.Count > 1)
+            {
+                return;
+            }
             var timer = new System.Windows.Forms.Timer { Interval = 50 };
             timer.Tick += (o, e) =>
             {
-                var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal);
-                if (dialog != null)
+                var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && !Answered.Contains(f));
+                var (text, name) = Presses.Peek();
+                var button = dialog?.Controls.OfType<Button>().FirstOrDefault(b => b.Text == text);
+                if (button == null || !button.CanSelect)
+                {
+                    return;
+                }
+                Answered.Add(dialog);
+                Presses.Dequeue();
+                if (name != null)
+                {
+                    dialog.Controls.OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = name;
+                }
+                // Clicked after this tick, so that a dialog it opens is answered by later ticks.
+                dialog.BeginInvoke((Action)button.PerformClick);
+                if (Presses.Count == 0)
                 {
                     timer.Dispose();
-                    if (fileName != null)
-                    {
-                        dialog.Controls.OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.Text != "").Text = fileName;
-                    }
-                    dialog.Controls.OfType<Button>().First(b => b.Text == button).PerformClick();
                 }
             };
             timer.Start();
@@ -89,7 +118,7 @@ namespace RenroRix.Tests
 
         public long Add(ObjectId blockId, Entity entity)
         {
-            using (var transaction = Database.TransactionManager.StartTransaction())
+            using (var transaction = blockId.Database.TransactionManager.StartTransaction())
             {
                 var block = (BlockTableRecord)transaction.GetObject(blockId, OpenMode.ForWrite);
                 var id = block.AppendEntity(entity);

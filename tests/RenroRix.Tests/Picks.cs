@@ -19,5 +19,24 @@ namespace RenroRix.Tests
         {
             return new PickComponentAction { Type = type, PlanaryTabId = type + "-tab", PlanaryComponentId = id, ElementId = (int?)handle, BlockIds = blockIds.ToList() };
         }
+
+        /// <summary>
+        /// What RevitComponentsPicked carries for one action, as Planary reads it.
+        /// </summary>
+        public class Picked
+        {
+            public string PlanaryId { get; set; }
+
+            public long? ElementId { get; set; }
+
+            public PlanaryFilledRegion FilledRegion { get; set; }
+
+            public PlanaryLine Line { get; set; }
+        }
+
+        public class Response
+        {
+            public List<Picked> PickedComponents { get; set; }
+        }
     }
 }

@@ -1727,12 +1727,10 @@ namespace PlanaryAutoCAD
                     GetIndUnits(AutoCadDocument, out string lengthUnits, out string areaUnits);
                     response.AreaUnits = areaUnits;
                     response.LengthUnits = lengthUnits;
-                    // These results are declared outside the loop, so a later action that resolves
-                    // nothing reports the previous action's region or line.
-                    PlanaryFilledRegion filledRegion = null;
-                    PlanaryLine line = null;
                     foreach (PickComponentAction pickAction in request.PickActions)
                     {
+                        PlanaryFilledRegion filledRegion = null;
+                        PlanaryLine line = null;
                         HatchSelection filledRegionInquiry = null;
                         LineSelection lineInquiry = null;
                         List<long> blockIds = new List<long>();
