@@ -1,17 +1,27 @@
 // The example host plays AutoCAD's part: it holds a small drawing, loads the plug-in, opens
 // Planary behind the licence gate and runs the message loop until Planary closes. Planary is the
 // stand-in program; its script is the first argument and its log the second (planary.log).
+// Standard input is AutoCAD's command line: it answers the plug-in's prompts, and between them
+// takes the commands MOVE handle dx,dy, ERASE handle, PURGE handle (which replaces the object by
+// a copy, as commands that rebuild objects do) and CLOSE, which closes the drawing, as does the
+// end of the input.
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
+using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using PlanaryAutoCAD;
 using RenroRix.PlanaryAutoCAD;
 using RenroRix.PlanaryAutoCAD.Common.Licensing.Pojo;
+using StringDecoding;
 using AutoCAD = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using Timer = System.Windows.Forms.Timer;
 
 namespace PlanaryHost
 {
@@ -29,6 +39,17 @@ namespace PlanaryHost
             // The licence gate of the PLANARY command can't run here; the session starts behind it.
             new PlanaryMyWorld().StartSession(new EndUserInformation { SubscriptionId = "example", DisplayName = Environment.MachineName });
 
+            var typed = new BlockingCollection<string>();
+            var keyboard = Console.In;
+            new Thread(() =>
+            {
+                for (string line; (line = keyboard.ReadLine()) != null;)
+                {
+                    typed.Add(line);
+                }
+                typed.Add("CLOSE");
+            }) { IsBackground = true }.Start();
+            Console.SetIn(new CommandLine(typed));
             var watch = new Timer { Interval = 200 };
             watch.Tick += (o, e) =>
             {
@@ -36,9 +57,68 @@ namespace PlanaryHost
                 {
                     Application.Exit();
                 }
+                else if (typed.TryTake(out string command))
+                {
+                    Run(document, command.Split(' '));
+                }
             };
             watch.Start();
             Application.Run();
+        }
+
+        /// <summary>
+        /// The lines typed at the command line, for the plug-in's prompts.
+        /// </summary>
+        private sealed class CommandLine : TextReader
+        {
+            private readonly BlockingCollection<string> typed;
+
+            public CommandLine(BlockingCollection<string> typed)
+            {
+                this.typed = typed;
+            }
+
+            public override string ReadLine() => typed.Take();
+        }
+
+        private static void Run(Document document, string[] words)
+        {
+            var database = document.Database;
+            string command = words[0].ToUpperInvariant();
+            if (command == "CLOSE")
+            {
+                document.CloseAndDiscard();
+                return;
+            }
+            if (words.Length < 2 || !database.TryGetObjectId(new Handle(long.Parse(words[1], NumberStyles.HexNumber)), out var id))
+            {
+                Console.WriteLine("MOVE handle dx,dy | ERASE handle | PURGE handle | CLOSE");
+                return;
+            }
+            string name = command == "ERASE" ? StringTable.CommandERASE() : command == "PURGE" ? StringTable.CommandPURGE() : command;
+            document.RunCommand(name, () =>
+            {
+                using (var transaction = database.TransactionManager.StartTransaction())
+                {
+                    var entity = (Entity)transaction.GetObject(id, OpenMode.ForRead);
+                    if (command == "MOVE")
+                    {
+                        var offset = words[2].Split(',').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+                        entity.UpgradeOpen();
+                        entity.TransformBy(Matrix3d.Displacement(new Vector3d(offset[0], offset[1], 0)));
+                    }
+                    else if (command == "PURGE")
+                    {
+                        database.DeepCloneObjects(new ObjectIdCollection { id }, database.CurrentSpaceId, new IdMapping(), false);
+                        entity.Erase();
+                    }
+                    else if (command == "ERASE")
+                    {
+                        entity.Erase();
+                    }
+                    transaction.Commit();
+                }
+            });
         }
 
         private static Polyline Polygon(double bulge, params double[] xy)

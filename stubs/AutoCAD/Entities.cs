@@ -11,6 +11,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
 {
     public abstract class Entity : DBObject
     {
+        public abstract void TransformBy(Matrix3d transform);
+
+        public Entity GetTransformedCopy(Matrix3d transform)
+        {
+            var copy = (Entity)Copy();
+            copy.TransformBy(transform);
+            return copy;
+        }
     }
 
     public abstract class Curve : Entity
@@ -142,6 +150,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public double GetBulgeAt(int index) => vertices[index].Bulge;
 
+        public override void TransformBy(Matrix3d transform)
+        {
+            vertices = vertices.Select(v => new BulgeVertex(v.Vertex.TransformBy(transform), v.Bulge)).ToList();
+        }
+
         public Point3d GetPoint3dAt(int value) => new Point3d(vertices[value].Vertex.X, vertices[value].Vertex.Y, 0);
 
         public double GetDistAtPoint(Point3d point)
@@ -202,6 +215,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public override double Area => Math.PI * Radius * Radius;
 
+        public override void TransformBy(Matrix3d transform)
+        {
+            Center = Center.TransformBy(transform);
+            Radius *= Vector3d.XAxis.TransformBy(transform).Length;
+        }
+
         public override Point3d GetPointAtDist(double distance) => Center + new Vector3d(Radius * Math.Cos(distance / Radius), Radius * Math.Sin(distance / Radius), 0);
     }
 
@@ -218,6 +237,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d EndPoint { get; set; }
 
         public override double Area => 0;
+
+        public override void TransformBy(Matrix3d transform)
+        {
+            StartPoint = StartPoint.TransformBy(transform);
+            EndPoint = EndPoint.TransformBy(transform);
+        }
 
         public override Point3d GetPointAtDist(double distance) => StartPoint + (EndPoint - StartPoint).GetNormal() * distance;
     }
@@ -302,16 +327,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
         }
 
-        public void TransformBy(Matrix3d transform)
+        public override void TransformBy(Matrix3d transform)
         {
             loops = loops.Select(l => l.TransformBy(transform)).ToList();
-        }
-
-        public Entity GetTransformedCopy(Matrix3d transform)
-        {
-            var copy = (Hatch)Copy();
-            copy.TransformBy(transform);
-            return copy;
         }
 
         internal override DBObject Copy()
@@ -419,7 +437,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         private BlockTableRecord Definition => (BlockTableRecord)BlockTableRecord.Database.Find(BlockTableRecord.Handle.Value);
 
-        public void TransformBy(Matrix3d transform)
+        public override void TransformBy(Matrix3d transform)
         {
             this.transform = transform * this.transform;
         }
@@ -506,6 +524,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
             ReactorsEnabled = enable;
         }
 
+        public override void TransformBy(Matrix3d transform)
+        {
+            Orientation = new CoordinateSystem3d(Orientation.Origin.TransformBy(transform), Orientation.Xaxis.TransformBy(transform), Orientation.Yaxis.TransformBy(transform));
+        }
+
         public void AssociateRasterDef(RasterImageDef imageDef)
         {
             ImageDef = imageDef;
@@ -520,6 +543,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public Point3d Position { get; set; }
+
+        public override void TransformBy(Matrix3d transform)
+        {
+            Position = Position.TransformBy(transform);
+        }
     }
 
     public class PolygonMesh : Entity, IEnumerable<ObjectId>
@@ -536,9 +564,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return Database.Add(vertexToAppend, Id);
         }
 
-        public void TransformBy(Matrix3d transform)
+        public override void TransformBy(Matrix3d transform)
         {
-            vertices.ForEach(v => v.Position = v.Position.TransformBy(transform));
+            vertices.ForEach(v => v.TransformBy(transform));
         }
 
         public IEnumerator<ObjectId> GetEnumerator() => vertices.Select(v => v.ObjectId).GetEnumerator();
