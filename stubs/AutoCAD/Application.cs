@@ -96,7 +96,6 @@ namespace Autodesk.AutoCAD.EditorInput
 {
     public enum PromptStatus
     {
-        None = 5000,
         Error = -5001,
         Cancel = -5002,
         OK = 5100,

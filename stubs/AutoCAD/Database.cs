@@ -21,12 +21,9 @@ namespace Autodesk.AutoCAD.Runtime
     /// </summary>
     public sealed class RXClass
     {
-        internal RXClass(Type type)
+        internal RXClass()
         {
-            Name = type.Name;
         }
-
-        public string Name { get; }
     }
 
     public static class RXObject
@@ -39,7 +36,7 @@ namespace Autodesk.AutoCAD.Runtime
             {
                 if (!Classes.TryGetValue(type, out var rxClass))
                 {
-                    Classes[type] = rxClass = new RXClass(type);
+                    Classes[type] = rxClass = new RXClass();
                 }
                 return rxClass;
             }
@@ -71,7 +68,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         ForRead,
         ForWrite,
-        ForNotify,
     }
 
     /// <summary>
@@ -130,8 +126,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public static bool operator ==(ObjectId a, ObjectId b) => a.Equals(b);
 
         public static bool operator !=(ObjectId a, ObjectId b) => !a.Equals(b);
-
-        public override string ToString() => IsNull ? "(0)" : "(" + Handle + ")";
     }
 
     public class ObjectIdCollection : List<ObjectId>
@@ -152,7 +146,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public bool IsErased { get; private set; }
 
-        public bool IsWriteEnabled { get; internal set; }
+        internal bool IsWriteEnabled { get; set; }
 
         public void Erase()
         {
@@ -201,12 +195,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class ObjectErasedEventArgs : ObjectEventArgs
     {
-        public ObjectErasedEventArgs(DBObject dbObject, bool erased) : base(dbObject)
+        public ObjectErasedEventArgs(DBObject dbObject) : base(dbObject)
         {
-            Erased = erased;
         }
-
-        public bool Erased { get; }
     }
 
     public class IdPair
@@ -318,7 +309,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal void OnObjectModified(DBObject dbObject) => ObjectModified?.Invoke(this, new ObjectEventArgs(dbObject));
 
-        internal void OnObjectErased(DBObject dbObject) => ObjectErased?.Invoke(this, new ObjectErasedEventArgs(dbObject, true));
+        internal void OnObjectErased(DBObject dbObject) => ObjectErased?.Invoke(this, new ObjectErasedEventArgs(dbObject));
     }
 
     public class TransactionManager

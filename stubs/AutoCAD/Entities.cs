@@ -488,8 +488,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public string SourceFileName { get; set; }
 
-        public bool IsLoaded { get; private set; }
-
         public static ObjectId GetImageDictionary(Database database) => database.ImageDictionaryId;
 
         public static ObjectId CreateImageDictionary(Database database)
@@ -503,14 +501,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void Load()
         {
             File.ReadAllBytes(SourceFileName);
-            IsLoaded = true;
         }
     }
 
     public class RasterImage : Entity
     {
-        public static bool ReactorsEnabled { get; private set; }
-
         public ObjectId ImageDefId { get; set; }
 
         public CoordinateSystem3d Orientation { get; set; }
@@ -519,9 +514,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public RasterImageDef ImageDef { get; private set; }
 
+        /// <summary>
+        /// Nothing here reacts to an image's definition.
+        /// </summary>
         public static void EnableReactors(bool enable)
         {
-            ReactorsEnabled = enable;
         }
 
         public override void TransformBy(Matrix3d transform)

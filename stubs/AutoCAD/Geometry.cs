@@ -27,8 +27,6 @@ namespace Autodesk.AutoCAD.Geometry
             var point = new Point3d(X, Y, 0).TransformBy(matrix);
             return new Point2d(point.X, point.Y);
         }
-
-        public override string ToString() => $"({X},{Y})";
     }
 
     public struct Point3d
@@ -58,13 +56,9 @@ namespace Autodesk.AutoCAD.Geometry
 
         public Vector3d GetAsVector() => new Vector3d(X, Y, Z);
 
-        public double DistanceTo(Point3d point) => (this - point).Length;
-
         public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
 
         public static Point3d operator +(Point3d a, Vector3d b) => new Point3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
-
-        public override string ToString() => $"({X},{Y},{Z})";
     }
 
     public struct Vector3d
@@ -98,8 +92,6 @@ namespace Autodesk.AutoCAD.Geometry
 
         public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
 
-        public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
-
         public static Vector3d operator *(Vector3d a, double factor) => new Vector3d(a.X * factor, a.Y * factor, a.Z * factor);
 
         public static Vector3d operator -(Vector3d a) => a * -1;
@@ -122,11 +114,6 @@ namespace Autodesk.AutoCAD.Geometry
         public double this[int row, int column] => cells == null ? 0 : cells[row * 4 + column];
 
         public static Matrix3d Displacement(Vector3d v) => new Matrix3d(new double[] { 1, 0, 0, v.X, 0, 1, 0, v.Y, 0, 0, 1, v.Z, 0, 0, 0, 1 });
-
-        public static Matrix3d Scaling(double factor, Point3d center)
-        {
-            return Displacement(center.GetAsVector()) * new Matrix3d(new double[] { factor, 0, 0, 0, 0, factor, 0, 0, 0, 0, factor, 0, 0, 0, 0, 1 }) * Displacement(-center.GetAsVector());
-        }
 
         /// <summary>
         /// Turns by the angle about the axis through the center, counterclockwise when the axis

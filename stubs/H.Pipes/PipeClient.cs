@@ -28,8 +28,8 @@ namespace H.Pipes
         public event EventHandler<ConnectionEventArgs<T>> Disconnected;
 
         /// <summary>
-        /// Waits up to the timeout for the server to listen. A handshake that the server drops
-        /// while it renews its listener is tried again.
+        /// Waits up to the timeout for the server to listen. A handshake that the server drops or
+        /// leaves unanswered while it renews its listener is tried again.
         /// </summary>
         public async Task ConnectAsync(int timeoutMilliseconds)
         {
@@ -37,16 +37,23 @@ namespace H.Pipes
             string name = null;
             while (name == null)
             {
+                if (watch.ElapsedMilliseconds > timeoutMilliseconds)
+                {
+                    throw new TimeoutException();
+                }
                 try
                 {
                     using (var handshake = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous))
                     {
                         await handshake.ConnectAsync(timeoutMilliseconds).ConfigureAwait(false);
-                        byte[] frame = await PipeConnection<T>.ReadFrameAsync(handshake).ConfigureAwait(false);
-                        name = frame == null ? null : Encoding.UTF8.GetString(frame);
+                        var frame = PipeConnection<T>.ReadFrameAsync(handshake);
+                        if (await Task.WhenAny(frame, Task.Delay(1000)).ConfigureAwait(false) == frame && await frame.ConfigureAwait(false) is byte[] bytes)
+                        {
+                            name = Encoding.UTF8.GetString(bytes);
+                        }
                     }
                 }
-                catch (IOException) when (watch.ElapsedMilliseconds < timeoutMilliseconds)
+                catch (IOException)
                 {
                 }
             }

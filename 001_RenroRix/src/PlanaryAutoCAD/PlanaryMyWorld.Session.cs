@@ -1,4 +1,3 @@
-using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
 using RenroRix.PlanaryAutoCAD;
@@ -11,6 +10,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Windows.Forms;
 using 꽗;
+using ApplicationServices = Autodesk.AutoCAD.ApplicationServices;
 
 namespace PlanaryAutoCAD
 {
@@ -47,11 +47,10 @@ namespace PlanaryAutoCAD
         public void StartSession(EndUserInformation endUserInformation)
         {
             pendingStartup = true;
-            AutoCadDocument = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+            AutoCadDocument = ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             uiControl = new Control();
             // Invoke needs the window handle, so it is made here, on the UI thread.
-            uiControl.CreateControl();
-            IntPtr handle = uiControl.Handle;
+            _ = uiControl.Handle;
             XDatabaseElementIdMap = new Dictionary<ObjectId, ObjectId>();
             trackedTypeList = new List<Type> { typeof(Polyline), typeof(Hatch), typeof(Line), typeof(BlockReference) };
             AssemblyResolver.Register();
