@@ -21,12 +21,14 @@ namespace RenroRix.Tests
         public void LoadingThePluginRegistersTheLicenceValidatorOfItsAssembly()
         {
             var log = new StringWriter();
-            Trace.Listeners.Add(new TextWriterTraceListener(log));
+            var listener = new TextWriterTraceListener(log);
+            Trace.Listeners.Add(listener);
 
             new ApplicationMain().Initialize();
             LicenseValidator.LogUnload();
 
             Trace.Flush();
+            Trace.Listeners.Remove(listener);
             Assert.Contains("unloaded", log.ToString());
         }
 
