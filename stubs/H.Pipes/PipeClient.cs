@@ -47,7 +47,7 @@ namespace H.Pipes
                     {
                         await handshake.ConnectAsync(timeoutMilliseconds).ConfigureAwait(false);
                         var frame = PipeConnection<T>.ReadFrameAsync(handshake);
-                        if (await Task.WhenAny(frame, Task.Delay(1000)).ConfigureAwait(false) == frame && await frame.ConfigureAwait(false) is byte[] bytes)
+                        if (await Task.WhenAny(frame, Task.Delay(2000)).ConfigureAwait(false) == frame && await frame.ConfigureAwait(false) is byte[] bytes)
                         {
                             name = Encoding.UTF8.GetString(bytes);
                         }

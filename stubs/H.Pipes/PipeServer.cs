@@ -8,6 +8,7 @@
 // stream without the ACL.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.IO.Pipes;
 using System.Text;
 using System.Threading;
@@ -21,6 +22,7 @@ namespace H.Pipes
     {
         private readonly IFormatter formatter;
         private readonly List<PipeConnection<T>> connections = new List<PipeConnection<T>>();
+        private readonly List<NamedPipeServerStream> waiting = new List<NamedPipeServerStream>();
         private NamedPipeServerStream listening;
         private volatile bool disposed;
 
@@ -52,6 +54,10 @@ namespace H.Pipes
         {
             disposed = true;
             listening?.Dispose();
+            lock (waiting)
+            {
+                waiting.ForEach(s => s.Dispose());
+            }
             PipeConnection<T>[] open;
             lock (connections)
             {
@@ -110,16 +116,17 @@ namespace H.Pipes
                         listening = handshake;
                         await handshake.WaitForConnectionAsync().ConfigureAwait(false);
                         string name = PipeName + "." + Guid.NewGuid().ToString("N");
-                        listening = CreatePipeStream(name);
+                        var stream = CreatePipeStream(name);
+                        lock (waiting)
+                        {
+                            waiting.Add(stream);
+                        }
                         await PipeConnection<T>.WriteFrameAsync(handshake, Encoding.UTF8.GetBytes(name)).ConfigureAwait(false);
-                        await listening.WaitForConnectionAsync().ConfigureAwait(false);
+                        _ = AcceptAsync(stream);
                     }
-                    Serve(new PipeConnection<T>(listening, formatter));
-                    listening = null;
                 }
                 catch (Exception exception)
                 {
-                    listening?.Dispose();
                     if (!disposed)
                     {
                         ExceptionOccurred?.Invoke(this, new ExceptionEventArgs(exception));
@@ -127,6 +134,30 @@ namespace H.Pipes
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// The client comes to its own pipe in its own time, while the named pipe serves the next
+        /// one.
+        /// </summary>
+        private async Task AcceptAsync(NamedPipeServerStream stream)
+        {
+            try
+            {
+                await stream.WaitForConnectionAsync().ConfigureAwait(false);
+            }
+            catch (Exception exception) when (exception is IOException || exception is ObjectDisposedException)
+            {
+                return;
+            }
+            finally
+            {
+                lock (waiting)
+                {
+                    waiting.Remove(stream);
+                }
+            }
+            Serve(new PipeConnection<T>(stream, formatter));
         }
 
         private void Serve(PipeConnection<T> connection)
