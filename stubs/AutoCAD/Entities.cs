@@ -117,6 +117,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return (Radius * Radius * Sweep + Radius * (Center.X * (Math.Sin(endAngle) - Math.Sin(StartAngle)) - Center.Y * (Math.Cos(endAngle) - Math.Cos(StartAngle)))) / 2;
         }
 
+        /// <summary>
+        /// The segments between the vertices in turn, and back to the first when closed.
+        /// </summary>
+        public static IEnumerable<Segment> Chain(IList<BulgeVertex> vertices, bool closed)
+        {
+            return Enumerable.Range(0, closed ? vertices.Count : vertices.Count - 1)
+                .Select(i => FromBulge(vertices[i].Vertex, vertices[(i + 1) % vertices.Count].Vertex, vertices[i].Bulge));
+        }
+
         public static double Area(IEnumerable<Segment> boundary) => Math.Abs(boundary.Sum(s => s.AreaTerm()));
     }
 
@@ -135,8 +144,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>
         /// One segment a vertex when closed, else one fewer.
         /// </summary>
-        internal IEnumerable<Segment> Segments => Enumerable.Range(0, Closed ? vertices.Count : vertices.Count - 1)
-            .Select(i => Segment.FromBulge(vertices[i].Vertex, vertices[(i + 1) % vertices.Count].Vertex, vertices[i].Bulge));
+        internal IEnumerable<Segment> Segments => Segment.Chain(vertices, Closed);
 
         public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth)
         {
@@ -152,7 +160,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public override void TransformBy(Matrix3d transform)
         {
-            vertices = vertices.Select(v => new BulgeVertex(v.Vertex.TransformBy(transform), v.Bulge)).ToList();
+            vertices = vertices.Select(v => v.TransformBy(transform)).ToList();
         }
 
         public Point3d GetPoint3dAt(int value) => new Point3d(vertices[value].Vertex.X, vertices[value].Vertex.Y, 0);
@@ -258,6 +266,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point2d Vertex { get; }
 
         public double Bulge { get; }
+
+        internal BulgeVertex TransformBy(Matrix3d matrix) => new BulgeVertex(Vertex.TransformBy(matrix), Bulge);
     }
 
     public class BulgeVertexCollection : List<BulgeVertex>
@@ -283,16 +293,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public Curve2dCollection Curves { get; }
 
-        internal IEnumerable<Segment> Segments => Polyline != null
-            ? Polyline.Select((v, i) => Segment.FromBulge(v.Vertex, Polyline[(i + 1) % Polyline.Count].Vertex, v.Bulge))
-            : Curves.Select(Segment.FromCurve);
+        internal IEnumerable<Segment> Segments => Polyline != null ? Segment.Chain(Polyline, true) : Curves.Select(Segment.FromCurve);
 
         internal HatchLoop TransformBy(Matrix3d matrix)
         {
             if (Polyline != null)
             {
                 var moved = new BulgeVertexCollection();
-                moved.AddRange(Polyline.Select(v => new BulgeVertex(v.Vertex.TransformBy(matrix), v.Bulge)));
+                moved.AddRange(Polyline.Select(v => v.TransformBy(matrix)));
                 return new HatchLoop(moved);
             }
             var curves = new Curve2dCollection();
