@@ -407,10 +407,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return Database == null ? ObjectId.Null : Database.Add(entity, Id);
         }
 
+        /// <summary>
+        /// Erased entities are skipped, as they are unless asked for explicitly.
+        /// </summary>
         public IEnumerator<ObjectId> GetEnumerator()
         {
             var source = XrefDatabase == null ? this : (BlockTableRecord)XrefDatabase.Find(XrefDatabase.CurrentSpaceId.Handle.Value);
-            return source.contents.Select(e => e.ObjectId).GetEnumerator();
+            return source.contents.Where(e => !e.IsErased).Select(e => e.ObjectId).GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -15,7 +15,7 @@ namespace RenroRix.Tests
     public class EditTests
     {
         /// <summary>
-        /// The site with a marker, its polyline, hatch and line linked, and the square and line of
+        /// The site with a marker placed after its block reference, its polyline, hatch and line linked, and the square and line of
         /// its block.
         /// </summary>
         private static Site Linked()
@@ -121,6 +121,7 @@ namespace RenroRix.Tests
             var rebuilt = Modified(site);
             Assert.Equal(new[] { "site", "land" }, rebuilt.FilledRegions.Select(r => r.PlanaryId));
             Assert.Equal(new[] { "plane" }, rebuilt.Lines.Select(l => l.PlanaryId));
+            Assert.Equal(new PlanaryPoint(1000, 2000), rebuilt.ExternalAppMarkerLocation);
         }
 
         [Fact]
