@@ -121,8 +121,10 @@ namespace H.Pipes
                         {
                             waiting.Add(stream);
                         }
-                        await PipeConnection<T>.WriteFrameAsync(handshake, Encoding.UTF8.GetBytes(name)).ConfigureAwait(false);
+                        // Mono's accept can miss a client that connected before it began, so the
+                        // client learns the name only once its pipe accepts.
                         _ = AcceptAsync(stream);
+                        await PipeConnection<T>.WriteFrameAsync(handshake, Encoding.UTF8.GetBytes(name)).ConfigureAwait(false);
                     }
                 }
                 catch (Exception exception)

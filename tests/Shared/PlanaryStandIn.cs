@@ -56,7 +56,8 @@ namespace RenroRix.Tests
         }
 
         /// <summary>
-        /// What the stand-in received so far; the payloads stay JSON.
+        /// What the stand-in received so far, up to the last line it has ended; the payloads stay
+        /// JSON.
         /// </summary>
         public List<ExternalMessage> Received()
         {
@@ -67,7 +68,8 @@ namespace RenroRix.Tests
             using (var stream = new FileStream(LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             using (var reader = new StreamReader(stream))
             {
-                return reader.ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries)
+                string text = reader.ReadToEnd();
+                return text.Substring(0, text.LastIndexOf('\n') + 1).Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries)
                     .Select(line => JsonSerializer.Deserialize<ExternalMessage>(line, Formatter.Options)).ToList();
             }
         }
