@@ -408,7 +408,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         /// <summary>
-        /// Erased entities are skipped, as they are unless asked for explicitly.
+        /// Erased entities are skipped, as in AutoCAD, which yields them only when asked to.
         /// </summary>
         public IEnumerator<ObjectId> GetEnumerator()
         {

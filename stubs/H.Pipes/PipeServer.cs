@@ -122,7 +122,7 @@ namespace H.Pipes
                             waiting.Add(stream);
                         }
                         // Mono's accept can miss a client that connected before it began, so the
-                        // client learns the name only once its pipe accepts.
+                        // client learns the name only once the accept on its pipe has begun.
                         _ = AcceptAsync(stream);
                         await PipeConnection<T>.WriteFrameAsync(handshake, Encoding.UTF8.GetBytes(name)).ConfigureAwait(false);
                     }

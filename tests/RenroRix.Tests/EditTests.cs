@@ -15,8 +15,8 @@ namespace RenroRix.Tests
     public class EditTests
     {
         /// <summary>
-        /// The site with a marker placed after its block reference, its polyline, hatch and line linked, and the square and line of
-        /// its block.
+        /// The site with a marker placed after its block reference, its polyline, hatch and line
+        /// linked, and the square and line of its block.
         /// </summary>
         private static Site Linked()
         {
