@@ -131,7 +131,7 @@ namespace RenroRix.PlanaryInterface
 							volumebreakdown.Row(customStatsRow).Cell(2).Value = stat.Value;
 							if (stat.DecimalDigits != null)
 							{
-								string decimalFormatter = 0.ToString("0." + stat.DecimalDigits.Value.ToString());
+								string decimalFormatter = 0.ToString("F" + stat.DecimalDigits.Value.ToString(), System.Globalization.CultureInfo.InvariantCulture);
 								volumebreakdown.Row(customStatsRow).Cell(2).Style.NumberFormat.Format = decimalFormatter;
 							}
 							break;
@@ -1172,14 +1172,14 @@ namespace RenroRix.PlanaryInterface
 			{
 				var currentLevel = level.Dequeue();
 				// Parts are grouped by SectionId across the whole building tree. A part whose
-				// section is missing from buildingSections gets an entry with a null Section.
+				// section is missing from buildingSections gets a section of that id with no name.
 				var dict = newNumberOfFloorsForBuilding.Where(n => n.Section.Id == currentLevel.Part.SectionId).FirstOrDefault();
 				if (dict == null)
 				{
 					var buildingSection = buildingSections.Where(s => s.Id == currentLevel.Part.SectionId).FirstOrDefault();
 					dict = new SectionLevels
 					{
-						Section = buildingSection,
+						Section = buildingSection ?? new ExcelBuildingSection { Id = currentLevel.Part.SectionId },
 						Levels = new Dictionary<ExcelLevel, List<ExportedBuildingSpaceAreaForFloor>>()
 					};
 					newNumberOfFloorsForBuilding.Add(dict);
@@ -1249,13 +1249,13 @@ namespace RenroRix.PlanaryInterface
 				{
 					// A child part's floors continue from the top of its parent, so its
 					// ParentLevel is the parent's ParentLevel plus the parent's floor count. For
-					// an underground branch the sum is negated so the count keeps going down.
+					// an underground branch the count is subtracted so the levels keep going down.
 					// Example: an underground part at 0 with 2 floors covers levels -1 and -2; its
 					// child starts at -2, so its floors are -3, -4 and so on.
 					var parentLevel = currentLevel.ParentLevel + currentLevel.Part.NumberOfFloors;
 					if (currentLevel.IsUnderground)
 					{
-						parentLevel *= -1;
+						parentLevel = currentLevel.ParentLevel - currentLevel.Part.NumberOfFloors;
 					}
 					level.Enqueue(new BuildingPartInQueue(childPart, parentLevel, currentLevel.IsUnderground));
 				}

@@ -4,7 +4,8 @@
 // again for the next client, which reaches ClientConnected too.
 //
 // Pipe ACLs: under Mono on Linux a NamedPipeServerStream with a PipeSecurity throws
-// PlatformNotSupportedException. On that exception, and only then, the server makes the same
+// PlatformNotSupportedException, and the current user's SID, which the ACL names, throws
+// NotImplementedException. On those two exceptions, and only then, the server makes the same
 // stream without the ACL.
 using System;
 using System.Collections.Generic;
@@ -98,7 +99,7 @@ namespace H.Pipes
                     GC.WaitForPendingFinalizers();
                 }
             }
-            else if (error != null)
+            else if (error != null && !(error is NotImplementedException))
             {
                 throw error;
             }

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using RenroRix.PlanaryInterface.Model;
 
@@ -18,25 +17,6 @@ namespace RenroRix.Tests
         public static PickComponentAction Action(PickComponentType type, string id, long? handle = null, params long[] blockIds)
         {
             return new PickComponentAction { Type = type, PlanaryTabId = type + "-tab", PlanaryComponentId = id, ElementId = (int?)handle, BlockIds = blockIds.ToList() };
-        }
-
-        /// <summary>
-        /// What RevitComponentsPicked carries for one action, as Planary reads it.
-        /// </summary>
-        public class Picked
-        {
-            public string PlanaryId { get; set; }
-
-            public long? ElementId { get; set; }
-
-            public PlanaryFilledRegion FilledRegion { get; set; }
-
-            public PlanaryLine Line { get; set; }
-        }
-
-        public class Response
-        {
-            public List<Picked> PickedComponents { get; set; }
         }
     }
 }

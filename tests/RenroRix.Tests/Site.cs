@@ -41,10 +41,10 @@ namespace RenroRix.Tests
             InnerLine = innerLine.Handle.Value;
         }
 
-        public List<Picked> Pick(params PickComponentAction[] actions)
+        public List<PlanaryPickedComponent> Pick(params PickComponentAction[] actions)
         {
             Host.Start(Message(ExternalMessageType.OnPickComponent, Of(actions)));
-            return Payload<Response>(Host.Planary.WaitFor(ExternalMessageType.RevitComponentsPicked)).PickedComponents;
+            return Payload<PlanaryAddComponentResponse>(Host.Planary.WaitFor(ExternalMessageType.RevitComponentsPicked)).PickedComponents;
         }
     }
 }

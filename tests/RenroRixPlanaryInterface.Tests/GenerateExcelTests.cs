@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using ClosedXML.Excel;
+using RenroRix.PlanaryInterface.Model.GenerateExcel;
 using RenroRix.Tests;
 using Xunit;
 
@@ -34,6 +35,7 @@ namespace RenroRix.PlanaryInterface.Tests
                 Assert.Equal(0.45, summary.Cell("B10").GetDouble(), 6);
                 Assert.Equal("#,##0.00 %", summary.Cell("B10").Style.NumberFormat.Format);
                 Assert.Equal("12 / 15", summary.Cell("B15").GetString());
+                Assert.Equal("0.0", RowStarting(summary, "None").Cell(2).Style.NumberFormat.Format);
                 Assert.Equal(0.4, RowStarting(summary, "1 bed").Cell(3).GetDouble(), 6);
 
                 var ground = RowStarting(summary, "A ground");
@@ -46,6 +48,33 @@ namespace RenroRix.PlanaryInterface.Tests
 
                 var total = RowStarting(workbook.Worksheet("Details"), "Total");
                 Assert.Equal(new[] { 1500.0, 1155, 1010 }, new[] { "B", "D", "F" }.Select(c => total.Cell(c).GetDouble()));
+            }
+        }
+
+        [Fact]
+        public void SpaceDetailGivesNestedUndergroundPartsTheirOwnLevelsAndKeepsPartsOfAnUnknownSection()
+        {
+            var request = ExcelRequest.Build();
+            var parts = request.Sites[0].Buildings[0].Parts;
+            parts[0].SectionId = "unknown";
+            ExcelBuildingPart parent = parts[1];
+            foreach (string name in new[] { "A lower", "A lowest" })
+            {
+                var child = new ExcelBuildingPart { Area = 50, NumberOfFloors = 1, IsUnderground = true, SectionId = "s1", DefaultFloor = parent.DefaultFloor, CustomFloors = parent.CustomFloors, FloorNames = new List<string> { name }, Parts = new List<ExcelBuildingPart>() };
+                parent.Parts.Add(child);
+                parent = child;
+            }
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+
+            string path = GenerateExcel.ExportToExcel(Path.Combine(folder, "report.xlsx"), "Model", request);
+
+            using (var workbook = new XLWorkbook(path))
+            {
+                var summary = workbook.Worksheet("Volume breakdown");
+                int lowest = RowStarting(summary, "A lowest").RowNumber();
+                var names = Enumerable.Range(lowest - 5, 8).Select(r => summary.Cell(r, 1).GetString());
+                Assert.Equal(new[] { "", "A ground", "A top", "Subtotal", "Tower", "A lowest", "A lower", "A parking" }, names);
             }
         }
     }

@@ -36,11 +36,11 @@ namespace RenroRix.PlanaryInterface.Model
         /// The block list is stored as given, not copied, so later changes to it by the caller show
         /// through.
         /// </summary>
-        public PlanaryPickedComponent(string planaryId, long? elementId, System.Collections.Generic.List<long> blockId)
+        public PlanaryPickedComponent(string planaryId, long? elementId, System.Collections.Generic.List<long> blockIds)
         {
             PlanaryId = planaryId;
             ElementId = elementId;
-            BlockIds = blockId;
+            BlockIds = blockIds;
         }
     }
 }

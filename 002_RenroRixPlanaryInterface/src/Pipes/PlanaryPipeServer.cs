@@ -80,9 +80,10 @@ namespace RenroRix.PlanaryInterface.Pipes
             this.Server.CreatePipeStreamFunc = name =>
             {
                 var security = new PipeSecurity();
-                var authenticatedUsers = new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null);
-                // The only rule grants ReadWrite to authenticated users.
-                security.SetAccessRule(new PipeAccessRule(authenticatedUsers, PipeAccessRights.ReadWrite, AccessControlType.Allow));
+                var currentUser = WindowsIdentity.GetCurrent().User;
+                // The only rule grants ReadWrite to the user running the host, who also starts
+                // the companion process; other users on the machine can't connect.
+                security.SetAccessRule(new PipeAccessRule(currentUser, PipeAccessRights.ReadWrite, AccessControlType.Allow));
                 // One server instance at a time; zero buffer sizes leave buffering to the system.
                 return new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.WriteThrough | PipeOptions.Asynchronous, 0, 0, security);
             };
