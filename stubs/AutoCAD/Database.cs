@@ -238,20 +238,34 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private readonly Dictionary<long, DBObject> objects = new Dictionary<long, DBObject>();
         private long nextHandle = 0x10;
+        private readonly ObjectId modelSpaceId;
 
         public Database()
         {
             TransactionManager = new TransactionManager();
             var blockTable = new BlockTable();
             BlockTableId = Add(blockTable, ObjectId.Null);
-            CurrentSpaceId = blockTable.Add(new BlockTableRecord { Name = BlockTableRecord.ModelSpace });
+            CurrentSpaceId = modelSpaceId = blockTable.Add(new BlockTableRecord { Name = BlockTableRecord.ModelSpace });
         }
 
         public TransactionManager TransactionManager { get; }
 
         public ObjectId BlockTableId { get; }
 
-        public ObjectId CurrentSpaceId { get; }
+        public ObjectId CurrentSpaceId { get; private set; }
+
+        /// <summary>
+        /// Cleared, a paper space layout is current; its block is made the first time.
+        /// </summary>
+        public bool TileMode
+        {
+            get => CurrentSpaceId == modelSpaceId;
+            set
+            {
+                var blockTable = (BlockTable)Find(BlockTableId.Handle.Value);
+                CurrentSpaceId = value ? modelSpaceId : blockTable.Has(BlockTableRecord.PaperSpace) ? blockTable[BlockTableRecord.PaperSpace] : blockTable.Add(new BlockTableRecord { Name = BlockTableRecord.PaperSpace });
+            }
+        }
 
         public UnitsValue Insunits { get; set; }
 

@@ -369,6 +369,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class BlockTableRecord : DBObject, IEnumerable<ObjectId>
     {
         public const string ModelSpace = "*Model_Space";
+        public const string PaperSpace = "*Paper_Space";
 
         private readonly List<Entity> contents = new List<Entity>();
         private DrawOrderTable drawOrder;

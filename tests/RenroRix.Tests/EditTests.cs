@@ -70,6 +70,20 @@ namespace RenroRix.Tests
         }
 
         [Fact]
+        public void MovingAnotherInsertOfTheBlockLeavesTheEntitiesLinkedThroughTheFirstInPlace()
+        {
+            var site = Linked();
+            long other = site.Host.Add(new BlockReference(new Point3d(0, 50000, 0), site.Host.Get<BlockReference>(site.Parcel).BlockTableRecord));
+
+            site.Host.Edit<BlockReference>(other, r => r.TransformBy(Matrix3d.Displacement(new Vector3d(1000, 0, 0))));
+
+            var modified = Modified(site);
+            Assert.Equal(new[] { (100000.0, 0.0), (100000, 10000), (90000, 10000), (90000, 0) }, Points(modified, "inner"));
+            var edge = modified.Lines.Single(l => l.PlanaryId == "edge");
+            Assert.Equal((100000, 10000), (System.Math.Round(edge.EndPoint.X, 6), System.Math.Round(edge.EndPoint.Y, 6)));
+        }
+
+        [Fact]
         public void ChangingALinkedHatchOrLineSendsItsNewGeometry()
         {
             var site = Linked();

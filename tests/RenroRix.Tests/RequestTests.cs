@@ -54,6 +54,18 @@ namespace RenroRix.Tests
         }
 
         [Fact]
+        public void AddingByHandleInsideNestedBlocksAppliesTheInnerBlockFirst()
+        {
+            var site = new Site();
+            var parcel = new BlockReference(new Point3d(1000, 0, 0), site.Host.Get<BlockReference>(site.Parcel).BlockTableRecord);
+            long campus = site.Host.Block("Campus", Point3d.Origin, Math.PI / 2, parcel);
+
+            var picked = site.Pick(Action(PickComponentType.BuildingPart, "nested", site.Inner, parcel.Handle.Value, campus)).Single();
+
+            Assert.Equal(new[] { (0.0, 1000.0), (0, 11000), (-10000, 11000), (-10000, 1000) }, Rounded(picked.FilledRegion.Polygons.Single()));
+        }
+
+        [Fact]
         public void AddingByPickingTakesTheUsersEntityAndAnEmptyAnswerCancels()
         {
             var site = new Site();
@@ -72,11 +84,12 @@ namespace RenroRix.Tests
         public void PickingAsksAgainForAWrongTypeAndRefusesWhatTheTabAlreadyLinks()
         {
             var site = new Site();
-            Host.Type(Hex(site.Circle), Hex(site.Line), Hex(site.Polyline), Hex(site.Line), Hex(site.Polyline), "");
+            Host.Type(Hex(site.Circle), Hex(site.Line), Hex(site.Polyline), Hex(site.Line), Hex(site.Polyline), Hex(site.Hatch));
 
             var picked = site.Pick(Action(PickComponentType.AngularPlane, "plane"), Action(PickComponentType.Site, "a"), Action(PickComponentType.Site, "b"));
 
-            Assert.Equal(new long?[] { site.Line, site.Polyline, null }, picked.Select(c => c.ElementId));
+            Assert.Equal(new long?[] { site.Line, site.Polyline, site.Hatch }, picked.Select(c => c.ElementId));
+            Assert.Equal(2, picked[2].FilledRegion.Polygons.Count);
             string printed = Host.Printed.ToString();
             Assert.Contains("EntityPickLinePointWrongAgain", printed);
             Assert.Contains("EntityPickReplaceFilledRegionPointWrongAgain", printed);
@@ -89,15 +102,18 @@ namespace RenroRix.Tests
             var site = new Site();
             var xref = new Database();
             long square = site.Host.Add(xref.CurrentSpaceId, Host.Polygon((0, 0, 0), (1000, 0, 0), (1000, 1000, 0), (0, 1000, 0)));
+            long well = site.Host.Add(xref.CurrentSpaceId, new Circle(new Point3d(500, 500, 0), Vector3d.ZAxis, 100));
             long reference = site.Host.Block("Survey", new Point3d(20000, 0, 0), 0);
             site.Host.Get<BlockTableRecord>(site.Host.Get<BlockReference>(reference).BlockTableRecord.Handle.Value).XrefDatabase = xref;
-            Host.Type(Hex(square) + " " + Hex(reference));
+            Host.Type(Hex(square) + " " + Hex(reference), Hex(well) + " " + Hex(reference));
 
-            var copy = site.Pick(Action(PickComponentType.Land, "survey")).Single();
+            var picked = site.Pick(Action(PickComponentType.Land, "survey"), Action(PickComponentType.BuildingPart, "well"));
 
+            var copy = picked[0];
             Assert.NotEqual(square, copy.ElementId);
             Assert.Equal(new[] { (20000.0, 0.0), (21000, 0), (21000, 1000), (20000, 1000) }, Rounded(copy.FilledRegion.Polygons.Single()));
             Assert.Equal(copy.FilledRegion.Polygons.Single().Points.Count, site.Host.Get<Polyline>(copy.ElementId.Value).NumberOfVertices);
+            Assert.Equal(new Point3d(20500, 500, 0), site.Host.Get<Circle>(picked[1].ElementId.Value).Center);
         }
 
         [Fact]
@@ -186,6 +202,23 @@ namespace RenroRix.Tests
         }
     
         [Fact]
+        public void TheMarkerIsPlacedInModelSpaceWhileAPaperLayoutIsCurrentInCentimeters()
+        {
+            var host = new Host(UnitsValue.Centimeters);
+            host.Database.TileMode = false;
+            Host.Type("5,7");
+
+            host.Start(Message(ExternalMessageType.PlanarySetMarker));
+            var placed = Payload<PlanaryFilledRegionUpdateRequest>(host.Planary.WaitFor(ExternalMessageType.RevitFilledRegionsModified));
+
+            host.Database.TileMode = true;
+            var marker = ModelSpace<BlockReference>(host).Single();
+            Assert.Equal(new PlanaryPoint(5, 7), placed.ExternalAppMarkerLocation);
+            Assert.Equal(100, host.Get<BlockTableRecord>(marker.BlockTableRecord.Handle.Value).Select(id => host.Get<Entity>(id.Handle.Value)).OfType<Circle>().Single().Radius);
+            Assert.Single(host.Planary.Received(), m => m.MessageType == ExternalMessageType.RevitOnMarkerSet);
+        }
+
+        [Fact]
         public void TheMarkerIsPlacedOnlyInTheWorldUcsAndPlanaryHearsBackEvenWhenItIsNot()
         {
             var site = new Site();
@@ -269,12 +302,29 @@ namespace RenroRix.Tests
         }
 
         [Fact]
+        public void TopographyOfMoreColumnsThanRowsTakesEveryRowAndIsCenteredOnTheMarker()
+        {
+            var host = new Host();
+            host.Block("PlanaryLocationMarker", new Point3d(100, 100, 0), 0, new Circle(Point3d.Origin, Vector3d.ZAxis, 1));
+            var request = new GenerateTopographyRequest { LengthUnit = "m", DistanceResolution = 1, Elevations = new[] { new[] { 0.0, 1, 2 }, new[] { 3.0, 4, 5 } } };
+
+            host.Start(Message(ExternalMessageType.CreateTopographyRequest, request));
+            host.Planary.WaitFor(ExternalMessageType.RevitCreateTopographyDone);
+
+            var mesh = ModelSpace<PolygonMesh>(host).Single();
+            var vertices = mesh.Select(id => host.Get<PolygonMeshVertex>(id.Handle.Value).Position).ToList();
+            Assert.Equal((2, 3), (mesh.MSize, mesh.NSize));
+            Assert.Equal(new Point3d(99, 98.5, -4), vertices[0]);
+            Assert.Equal(new Point3d(100, 100.5, 1), vertices[5]);
+        }
+
+        [Fact]
         public void AFailedTopographyStillTellsPlanaryItIsDone()
         {
             var host = new Host();
             Host.Press("OK");
 
-            host.Start(Message(ExternalMessageType.CreateTopographyRequest, new GenerateTopographyRequest { LengthUnit = "m", DistanceResolution = 1, Elevations = new[] { new[] { 1.0 } } }));
+            host.Start(Message(ExternalMessageType.CreateTopographyRequest, new GenerateTopographyRequest { LengthUnit = "m", DistanceResolution = 1, Elevations = new double[0][] }));
             host.Planary.WaitFor(ExternalMessageType.RevitCreateTopographyDone);
 
             Assert.Empty(ModelSpace<PolygonMesh>(host));

@@ -133,7 +133,7 @@ namespace PlanaryAutoCAD
                             var ObjId = FindObjectId(element.ObjectId);
                             if (ObjId == default(ObjectId))
                             {
-                                var item = PlanaryFilledRegions.Where(fillRegion => element.Id == ObjId).FirstOrDefault();
+                                var item = PlanaryFilledRegions.Where(fillRegion => fillRegion == planaryFilledRegionInquiry).FirstOrDefault();
 
                                 if (item != null)
                                 {
@@ -175,7 +175,7 @@ namespace PlanaryAutoCAD
                             var ObjId = FindObjectId(planaryLineInquiry.Line.ObjectId);
                             if (ObjId == default(ObjectId))
                             {
-                                var item = PlanaryLines.Where(lineInquiry => lineInquiry.Line.Id == ObjId).FirstOrDefault();
+                                var item = PlanaryLines.Where(lineInquiry => lineInquiry == planaryLineInquiry).FirstOrDefault();
                                 if (item != null) lineMarkedForDeletion.Add(item);
                             }
                             else
@@ -743,7 +743,8 @@ namespace PlanaryAutoCAD
                     {
                         //Compound object transformation support for AE-INF blocks.
                         if (
-                        blockReferenceMatrix != default(Matrix3d)
+                        blockReferenceMatrix != default(Matrix3d) &&
+                        lineInquiry.Ids.Contains(e.DBObject.Handle.Value)
                        )
                         {
                             lineInquiry.Transform = blockReferenceMatrix;
@@ -1001,6 +1002,11 @@ namespace PlanaryAutoCAD
                     planaryFilledRegion.Polygons.Add(polygon);
                 }
             }
+            if (hatch != null)
+            {
+                // The polylines made from the hatch loops are not in the database.
+                curves.ForEach(temporary => temporary.Dispose());
+            }
             return planaryFilledRegion;
         }
 
@@ -1053,6 +1059,7 @@ namespace PlanaryAutoCAD
             while (promptNestedEntityResult.Status == PromptStatus.OK)
             {
                 var selectedObjectId = promptNestedEntityResult.ObjectId;
+                selectedCurve = null;
                 isXrefModel = selectedObjectId.Database != AutoCadDocument.Database;
                 selectedBlockIds = new List<long>();
                 if (!isXrefModel)
@@ -1191,9 +1198,9 @@ namespace PlanaryAutoCAD
                                 else
                                 {
                                     var circle = selectedCurve as Circle;
-                                    // Xref circles are copied with their original center and
-                                    // radius, without the nested transform.
-                                    using (Circle replaceCircle = new Circle(circle.Center, circle.Normal, circle.Radius))
+                                    // Xref circles are copied under the nested transform, like
+                                    // the polyline points above.
+                                    using (Circle replaceCircle = circle.GetTransformedCopy(AutoCadDocument.Editor.CurrentUserCoordinateSystem.PreMultiplyBy(promptNestedEntityResult.Transform)) as Circle)
                                     {
                                         newObjectId = modelSpace.AppendEntity(replaceCircle);
                                         tr.AddNewlyCreatedDBObject(replaceCircle, true);
@@ -1453,6 +1460,10 @@ namespace PlanaryAutoCAD
                 return LengthUnit.Inch;
             if (linearUnit == StringTable.LengthUnitKilometer())
                 return LengthUnit.Kilometer;
+            if (linearUnit == StringTable.LengthUnitCentimeter())
+                return LengthUnit.Centimeter;
+            if (linearUnit == StringTable.LengthUnitMile())
+                return LengthUnit.Mile;
 
             MessageBox.Show(StringTable.Error007());
             return default(LengthUnit);
@@ -1543,9 +1554,9 @@ namespace PlanaryAutoCAD
                     if (AutoCadDocument.Database.TryGetObjectId(new Handle(blockIds[i]), out blockRef))
                     {
                         var br = tr.GetObject(blockRef, OpenMode.ForRead) as BlockReference;
-                        // Each block transform is multiplied on the left, so the matrix built so
-                        // far is applied before the block being added.
-                        total = br.BlockTransform * total;
+                        // Each block transform is multiplied on the right, so the inner block
+                        // being added is applied before the outer blocks already in the matrix.
+                        total = total * br.BlockTransform;
                     }
                 }
                 tr.Commit();
@@ -1953,15 +1964,20 @@ namespace PlanaryAutoCAD
         }
 
         /// <summary>
-        /// Called off the UI thread; InitPlanaryMyWorld hands disposal to its own thread and does
-        /// not notify the server.
+        /// Runs on the UI thread, so the tracking lists are not cleared under the drawing's event
+        /// handlers; InitPlanaryMyWorld hands disposal to its own thread and does not notify the
+        /// server.
         /// </summary>
         private void OnServiceClosed()
         {
-            lock (PlanaryThreadLock)
+            MethodInvoker invoker = delegate
             {
-                InitPlanaryMyWorld(false);
-            }
+                lock (PlanaryThreadLock)
+                {
+                    InitPlanaryMyWorld(false);
+                }
+            };
+            uiControl.Invoke(invoker);
         }
 
         private void OnPlaceMarkerRequest()
@@ -2012,11 +2028,11 @@ namespace PlanaryAutoCAD
                                 {
                                     if (marker != null)
                                     {
-                                        using (tr.GetObject(marker.Id, OpenMode.ForWrite) as BlockReference)
+                                        using (BlockReference markerForWrite = tr.GetObject(marker.Id, OpenMode.ForWrite) as BlockReference)
                                         {
                                             // An existing marker is moved onto the Z zero plane at
                                             // the picked X and Y.
-                                            marker.Position = new Point3d(markerPoint.X, markerPoint.Y, 0);
+                                            markerForWrite.Position = new Point3d(markerPoint.X, markerPoint.Y, 0);
                                         }
                                     }
                                     else
@@ -2063,8 +2079,10 @@ namespace PlanaryAutoCAD
                                         }
                                         using (BlockReference markerReference = new BlockReference(markerPoint, markerBlockId))
                                         {
-                                            BlockTableRecord currentSpace = tr.GetObject(AutoCadDocument.Database.CurrentSpaceId, OpenMode.ForWrite) as BlockTableRecord;
-                                            currentSpace.AppendEntity(markerReference);
+                                            // Model space, where GetMarker looks, whichever
+                                            // layout is current.
+                                            BlockTableRecord modelSpace = tr.GetObject(blockTable[BlockTableRecord.ModelSpace], OpenMode.ForWrite) as BlockTableRecord;
+                                            modelSpace.AppendEntity(markerReference);
                                             tr.AddNewlyCreatedDBObject(markerReference, true);
                                         }
                                     }
@@ -2279,9 +2297,9 @@ namespace PlanaryAutoCAD
                         double resolution = Length.From(request.DistanceResolution, requestUnit).As(drawingUnit);
                         // Half extents are used to centre the grid on the origin. A 5x5 grid at a
                         // resolution of 10 gives half extents of 25, so vertices run from -25 to
-                        // +15 relative to the origin.
-                        double halfMExtent = resolution * request.Elevations[0].Length / 2;
-                        double halfNExtent = resolution * request.Elevations[1].Length / 2;
+                        // +15 relative to the origin. Elevations holds M rows of N values.
+                        double halfMExtent = resolution * request.Elevations.Length / 2;
+                        double halfNExtent = resolution * request.Elevations[0].Length / 2;
                         Point3d origin = new Point3d(0, 0, 0);
                         BlockReference marker = GetMarker();
                         if (marker != null)
@@ -2290,7 +2308,7 @@ namespace PlanaryAutoCAD
                         }
                         // This is the elevation of the middle sample. Lowering the mesh by it puts
                         // the centre of the terrain at Z zero.
-                        double centerElevation = request.Elevations[request.Elevations[0].Length / 2][request.Elevations[1].Length / 2];
+                        double centerElevation = request.Elevations[request.Elevations.Length / 2][request.Elevations[0].Length / 2];
                         double centerElevationInDrawingUnit = Length.From(centerElevation, requestUnit).As(drawingUnit);
                         ObjectId meshId;
                         using (var tr = AutoCadDocument.Database.TransactionManager.StartTransaction())
@@ -2301,8 +2319,8 @@ namespace PlanaryAutoCAD
                                 {
                                     // MSize and NSize are shorts, so row and column counts above
                                     // 32767 do not fit.
-                                    polygonMesh.MSize = (short)request.Elevations[0].Length;
-                                    polygonMesh.NSize = (short)request.Elevations[1].Length;
+                                    polygonMesh.MSize = (short)request.Elevations.Length;
+                                    polygonMesh.NSize = (short)request.Elevations[0].Length;
                                     BlockTable blockTable = tr.GetObject(AutoCadDocument.Database.BlockTableId, OpenMode.ForWrite) as BlockTable;
                                     BlockTableRecord modelSpace = tr.GetObject(blockTable[BlockTableRecord.ModelSpace], OpenMode.ForWrite) as BlockTableRecord;
                                     modelSpace.AppendEntity(polygonMesh);
@@ -2310,17 +2328,17 @@ namespace PlanaryAutoCAD
                                     double xOffset = 0;
                                     double yOffset = 0;
                                     Point3dCollection vertices = new Point3dCollection();
-                                    for (int i = 0; i < request.Elevations[0].Length; i++)
+                                    for (int i = 0; i < request.Elevations.Length; i++)
                                     {
                                         yOffset = 0;
-                                        for (int j = 0; j < request.Elevations[1].Length; j++)
+                                        for (int j = 0; j < request.Elevations[0].Length; j++)
                                         {
                                             double elevation = Length.From(request.Elevations[i][j], requestUnit).As(drawingUnit);
                                             // The X offset advances per row i and the Y offset per
                                             // column j. Vertices are therefore appended row by
                                             // row, which is the order PolygonMesh expects for
                                             // MSize rows of NSize vertices.
-                                            vertices.Add(new Point3d(origin.X + xOffset - halfNExtent, origin.Y + yOffset - halfMExtent, elevation));
+                                            vertices.Add(new Point3d(origin.X + xOffset - halfMExtent, origin.Y + yOffset - halfNExtent, elevation));
                                             yOffset += resolution;
                                         }
                                         xOffset += resolution;

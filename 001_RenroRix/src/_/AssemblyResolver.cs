@@ -36,9 +36,8 @@ namespace 꽗
             var files = new DirectoryInfo(Path.GetDirectoryName(assembly.Location))
                 .GetFiles(StringTable.껺());
 
-            // The match is a case-insensitive substring test, so the first file whose name
-            // contains the requested name is loaded.
-            var fileInfo = files.FirstOrDefault(e => Path.GetFileNameWithoutExtension(e.Name).ToLower().Contains(name.ToLower()));
+            // The file whose name is the requested name, in any case, is loaded.
+            var fileInfo = files.FirstOrDefault(e => Path.GetFileNameWithoutExtension(e.Name).Equals(name, StringComparison.OrdinalIgnoreCase));
 
             if (fileInfo == null)
                 return null;
