@@ -60,7 +60,7 @@ namespace RenroRix.PlanaryInterface.Tests
             ExcelBuildingPart parent = parts[1];
             foreach (string name in new[] { "A lower", "A lowest" })
             {
-                var child = new ExcelBuildingPart { Area = 50, NumberOfFloors = 1, IsUnderground = true, SectionId = "s1", DefaultFloor = parent.DefaultFloor, CustomFloors = parent.CustomFloors, FloorNames = new List<string> { name }, Parts = new List<ExcelBuildingPart>() };
+                var child = ExcelRequest.Part(50, 1, true, parent.DefaultFloor, parent.CustomFloors, name);
                 parent.Parts.Add(child);
                 parent = child;
             }

@@ -23,7 +23,7 @@ namespace RenroRix.Tests
             };
         }
 
-        private static ExcelBuildingPart Part(float area, int floors, bool underground, ExportedFloorConfiguration defaultFloor, List<ExportedFloorConfiguration> customFloors, params string[] floorNames)
+        public static ExcelBuildingPart Part(float area, int floors, bool underground, ExportedFloorConfiguration defaultFloor, List<ExportedFloorConfiguration> customFloors, params string[] floorNames)
         {
             return new ExcelBuildingPart
             {
