@@ -7,7 +7,7 @@ using RenroRix.PlanaryAutoCAD.Common.Licensing;
 using RenroRix.PlanaryAutoCAD.Common.Licensing.Pojo;
 using StringDecoding;
 using Xunit;
-using 꽗;
+using RenroRix.PlanaryAutoCAD.Common;
 
 namespace RenroRix.Tests
 {

@@ -9,7 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Windows.Forms;
-using 꽗;
+using RenroRix.PlanaryAutoCAD.Common;
 using ApplicationServices = Autodesk.AutoCAD.ApplicationServices;
 
 namespace PlanaryAutoCAD

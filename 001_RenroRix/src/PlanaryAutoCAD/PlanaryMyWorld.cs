@@ -34,7 +34,7 @@ using Process = System.Diagnostics.Process;
 using Rectangle = System.Drawing.Rectangle;
 using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
 using Window = Autodesk.AutoCAD.Windows.Window;
-using 꽗;
+using RenroRix.PlanaryAutoCAD.Common;
 
 namespace PlanaryAutoCAD
 {

@@ -5,7 +5,6 @@ using System.Threading;
 using RenroRix.PlanaryAutoCAD;
 using RenroRix.PlanaryAutoCAD.Common.Licensing.Pojo;
 using StringDecoding;
-using 꽗;
 
 namespace RenroRix.PlanaryAutoCAD.Common.Licensing {
     public class LicenseValidator {

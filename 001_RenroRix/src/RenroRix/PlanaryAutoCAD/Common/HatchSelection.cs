@@ -5,7 +5,7 @@ using Autodesk.AutoCAD.Geometry;
 using System.Collections.Generic;
 using StringDecoding;
 
-namespace 꽗
+namespace RenroRix.PlanaryAutoCAD.Common
 {
     /// <summary>
     /// Holds a picked hatch with its boundary curve, object ids and transform. The constructor

@@ -16,7 +16,7 @@ using System.Text.Json.Serialization;
 using System.Windows;
 using System.IO;
 
-namespace 꽗
+namespace RenroRix.PlanaryAutoCAD.Common
 {
     /// <summary>
     /// Checks keys with the licensing service and keeps the expiry and user details encrypted in

@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using StringDecoding;
 
-namespace 꽗
+namespace RenroRix.PlanaryAutoCAD.Common
 {
     public class AssemblyResolver
     {
