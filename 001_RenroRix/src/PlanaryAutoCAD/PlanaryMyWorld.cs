@@ -215,14 +215,14 @@ namespace PlanaryAutoCAD
                     || (fillRegion.Boundary != null && !fillRegion.Boundary.IsErased)).ToList();
                 if (filledRegionMarkedForDeletion.Count > 0)
                 {
-                    notificationTexts.AddRange(filledRegionMarkedForDeletion.Select(filledRegion => filledRegion.Description).ToList());
+                    notificationTexts.AddRange(filledRegionMarkedForDeletion.Select(filledRegion => filledRegion.PlanaryId).ToList());
                 }
 
                 lineMarkedForDeletion.AddRange(PlanaryLines.Where(lineInquiry => lineInquiry.Line.IsErased).ToList());
                 PlanaryLines = PlanaryLines.Where(lineInquiry => !lineInquiry.Line.IsErased).ToList();
                 if (lineMarkedForDeletion.Count > 0)
                 {
-                    notificationTexts.AddRange(lineMarkedForDeletion.Select(line => line.Description).ToList());
+                    notificationTexts.AddRange(lineMarkedForDeletion.Select(line => line.PlanaryId).ToList());
                 }
 
                 if (notificationTexts.Count > 0)
@@ -260,13 +260,13 @@ namespace PlanaryAutoCAD
                     entity = filledRegionInquiry.Hatch;
                 }
 
-                filledRegionInquiry.Transform = CalculateOffset(entity, filledRegionInquiry.Ids);
+                filledRegionInquiry.Transform = CalculateOffset(entity, filledRegionInquiry.BlockIds);
             }
 
             var filledRegions = PlanaryFilledRegions.Select(ConvertToPlanaryFilledRegion).ToList();
             foreach (var lineInquiry in PlanaryLines)
             {
-                lineInquiry.Transform = CalculateOffset(lineInquiry.Line, lineInquiry.Ids);
+                lineInquiry.Transform = CalculateOffset(lineInquiry.Line, lineInquiry.BlockIds);
             }
             var lines = PlanaryLines.Select(ConvertToPlanaryLine).ToList();
 
@@ -346,14 +346,14 @@ namespace PlanaryAutoCAD
         public PlanaryLine ToPlanaryLine(LineSelection lineInquiry, List<long> blockIds)
         {
             PlanaryLine planaryLine = new PlanaryLine();
-            lineInquiry.Ids = blockIds;
+            lineInquiry.BlockIds = blockIds;
             Point3d startPoint = lineInquiry.Line.StartPoint;
             Point3d startPointNcs = startPoint.TransformBy(AutoCadDocument.Editor.CurrentUserCoordinateSystem.PreMultiplyBy(lineInquiry.Transform));
             planaryLine.StartPoint = new PlanaryPoint() { X = startPointNcs.X, Y = startPointNcs.Y };
             Point3d endPoint = lineInquiry.Line.EndPoint;
             Point3d endPointNcs = endPoint.TransformBy(AutoCadDocument.Editor.CurrentUserCoordinateSystem.PreMultiplyBy(lineInquiry.Transform));
             planaryLine.EndPoint = new PlanaryPoint() { X = endPointNcs.X, Y = endPointNcs.Y };
-            planaryLine.PlanaryId = lineInquiry.Description;
+            planaryLine.PlanaryId = lineInquiry.PlanaryId;
             planaryLine.ElementId = lineInquiry.Line.Handle.Value;
             planaryLine.AutoCADBlockIds = blockIds;
             return planaryLine;
@@ -395,7 +395,7 @@ namespace PlanaryAutoCAD
                     continue;
                 }
                 var existingLine = PlanaryLines.Where(planaryLineInquiry =>
-                    planaryLineInquiry.Line.Id == selectedLine.Id && expectedPlanaryTabId == planaryLineInquiry.Name
+                    planaryLineInquiry.Line.Id == selectedLine.Id && expectedPlanaryTabId == planaryLineInquiry.PlanaryTabId
                 ).FirstOrDefault();
                 if (existingLine != null)
                 {
@@ -499,19 +499,19 @@ namespace PlanaryAutoCAD
 
                 //Locate all filled region referenced by PlanaryMyWorld
                 var filledRegionIds = PlanaryFilledRegions.Where(planaryFilledRegionInquiry =>
-                    planaryFilledRegionInquiry.Ids.Contains(e.DBObject.Handle.Value)
+                    planaryFilledRegionInquiry.BlockIds.Contains(e.DBObject.Handle.Value)
                     && (
                     filledRegion.Contains<Curve>(planaryFilledRegionInquiry.Boundary)
                     || filledRegionHatches.Contains(planaryFilledRegionInquiry.Hatch)
-                    )).Select(item => item.Description).ToList();
-                PlanaryFilledRegions = PlanaryFilledRegions.Where(planaryFilledRegionInquiry => !filledRegionIds.Contains(planaryFilledRegionInquiry.Description)).ToList();
+                    )).Select(item => item.PlanaryId).ToList();
+                PlanaryFilledRegions = PlanaryFilledRegions.Where(planaryFilledRegionInquiry => !filledRegionIds.Contains(planaryFilledRegionInquiry.PlanaryId)).ToList();
 
                 //Locate all lines referenced by PlanaryMyWorld
                 var lineIds = PlanaryLines.Where(planaryLineInquiry =>
-                    planaryLineInquiry.Ids.Contains(e.DBObject.Handle.Value)
+                    planaryLineInquiry.BlockIds.Contains(e.DBObject.Handle.Value)
                     && lines.Contains(planaryLineInquiry.Line)
-                ).Select(item => item.Description).ToList();
-                PlanaryLines = PlanaryLines.Where(planaryLineInquiry => !lineIds.Contains(planaryLineInquiry.Description)).ToList();
+                ).Select(item => item.PlanaryId).ToList();
+                PlanaryLines = PlanaryLines.Where(planaryLineInquiry => !lineIds.Contains(planaryLineInquiry.PlanaryId)).ToList();
 
                 var totalRemovePlanaryIds = new List<String>();
                 totalRemovePlanaryIds.AddRange(filledRegionIds);
@@ -552,13 +552,13 @@ namespace PlanaryAutoCAD
                 List<string> idsOnStartUpdate = PlanaryFilledRegions.Where(planaryFilledRegionInquiry =>
                     (planaryFilledRegionInquiry.Boundary != null && planaryFilledRegionInquiry.Boundary.Id.IsNull)
                     || (planaryFilledRegionInquiry.Hatch != null && planaryFilledRegionInquiry.Hatch.Id.IsNull)
-                    ).Select(item => item.Description).ToList();
+                    ).Select(item => item.PlanaryId).ToList();
                 markedForDeletion.AddRange(idsOnStartUpdate);
-                PlanaryFilledRegions = PlanaryFilledRegions.Where(planaryFilledRegionInquiry => !idsOnStartUpdate.Contains(planaryFilledRegionInquiry.Description)).ToList();
+                PlanaryFilledRegions = PlanaryFilledRegions.Where(planaryFilledRegionInquiry => !idsOnStartUpdate.Contains(planaryFilledRegionInquiry.PlanaryId)).ToList();
 
-                List<string> idsOnLineStartUpdate = PlanaryLines.Where(planaryLineInquiry => planaryLineInquiry.Line.Id.IsNull).Select(item => item.Description).ToList();
+                List<string> idsOnLineStartUpdate = PlanaryLines.Where(planaryLineInquiry => planaryLineInquiry.Line.Id.IsNull).Select(item => item.PlanaryId).ToList();
                 markedForDeletion.AddRange(idsOnLineStartUpdate);
-                PlanaryLines = PlanaryLines.Where(planaryLineInquiry => !idsOnLineStartUpdate.Contains(planaryLineInquiry.Description)).ToList();
+                PlanaryLines = PlanaryLines.Where(planaryLineInquiry => !idsOnLineStartUpdate.Contains(planaryLineInquiry.PlanaryId)).ToList();
 
                 var filledRegions = new List<Polyline>();
                 var lineMarkedForDeletion = new List<Line>();
@@ -582,7 +582,7 @@ namespace PlanaryAutoCAD
                             planaryFilledRegionInquiry != targetFilledRegion.FilledRegionInquiry
                         ).ToList();
 
-                        markedForDeletion.Add(targetFilledRegion.FilledRegionInquiry.Description);
+                        markedForDeletion.Add(targetFilledRegion.FilledRegionInquiry.PlanaryId);
                     }
                     else
                     {
@@ -607,7 +607,7 @@ namespace PlanaryAutoCAD
                             planaryFilledRegionInquiry != targetFilledRegionHatch.FilledRegionInquiry
                         ).ToList();
 
-                        markedForDeletion.Add(targetFilledRegionHatch.FilledRegionInquiry.Description);
+                        markedForDeletion.Add(targetFilledRegionHatch.FilledRegionInquiry.PlanaryId);
                     }
                     else
                     {
@@ -631,7 +631,7 @@ namespace PlanaryAutoCAD
                             planaryLineInquiry != targetLine.LineInquiry
                         ).ToList();
 
-                        markedForDeletion.Add(targetLine.LineInquiry.Description);
+                        markedForDeletion.Add(targetLine.LineInquiry.PlanaryId);
                     }
                     else
                     {
@@ -662,14 +662,14 @@ namespace PlanaryAutoCAD
                         //Compound object transformation support for AE-INF blocks.
                         if (
                         blockReferenceMatrix != default(Matrix3d) &&
-                        fillRegionInquiry.Ids.Contains(e.DBObject.Handle.Value)
+                        fillRegionInquiry.BlockIds.Contains(e.DBObject.Handle.Value)
                        )
                         {
                             fillRegionInquiry.Transform = blockReferenceMatrix;
                         }
                         else
                         {
-                            fillRegionInquiry.Transform = CalculateOffset(fillRegionInquiry.Boundary, fillRegionInquiry.Ids);
+                            fillRegionInquiry.Transform = CalculateOffset(fillRegionInquiry.Boundary, fillRegionInquiry.BlockIds);
                         }
 
                         if (!HatchSelection.IsValid(fillRegionInquiry.Boundary, AutoCadDocument.Editor))
@@ -678,7 +678,7 @@ namespace PlanaryAutoCAD
                                     planaryFilledRegionInquiry != fillRegionInquiry
                             ).ToList();
 
-                            markedForDeletion.Add(fillRegionInquiry.Description);
+                            markedForDeletion.Add(fillRegionInquiry.PlanaryId);
                         }
                         else
                         {
@@ -696,14 +696,14 @@ namespace PlanaryAutoCAD
                         //Compound object transformation support for AE-INF blocks.
                         if (
                         blockReferenceMatrix != default(Matrix3d) &&
-                        fillRegionInquiry.Ids.Contains(e.DBObject.Handle.Value)
+                        fillRegionInquiry.BlockIds.Contains(e.DBObject.Handle.Value)
                        )
                         {
                             fillRegionInquiry.Transform = blockReferenceMatrix;
                         }
                         else
                         {
-                            fillRegionInquiry.Transform = CalculateOffset(filledRegionHatch, fillRegionInquiry.Ids);
+                            fillRegionInquiry.Transform = CalculateOffset(filledRegionHatch, fillRegionInquiry.BlockIds);
                         }
 
                         if (!HatchSelection.IsValid(fillRegionInquiry.Hatch, AutoCadDocument.Editor))
@@ -712,7 +712,7 @@ namespace PlanaryAutoCAD
                                     planaryFilledRegionInquiry != fillRegionInquiry
                                 ).ToList();
 
-                            markedForDeletion.Add(fillRegionInquiry.Description);
+                            markedForDeletion.Add(fillRegionInquiry.PlanaryId);
                         }
                         else
                         {
@@ -744,14 +744,14 @@ namespace PlanaryAutoCAD
                         //Compound object transformation support for AE-INF blocks.
                         if (
                         blockReferenceMatrix != default(Matrix3d) &&
-                        lineInquiry.Ids.Contains(e.DBObject.Handle.Value)
+                        lineInquiry.BlockIds.Contains(e.DBObject.Handle.Value)
                        )
                         {
                             lineInquiry.Transform = blockReferenceMatrix;
                         }
                         else
                         {
-                            lineInquiry.Transform = CalculateOffset(lineInquiry.Line, lineInquiry.Ids);
+                            lineInquiry.Transform = CalculateOffset(lineInquiry.Line, lineInquiry.BlockIds);
                         }
 
                         if (!LineSelection.IsValid(lineInquiry.Line, AutoCadDocument.Editor))
@@ -760,7 +760,7 @@ namespace PlanaryAutoCAD
                                     planaryLineInquiry.Line != lineInquiry.Line
                             ).ToList();
 
-                            markedForDeletion.Add(lineInquiry.Description);
+                            markedForDeletion.Add(lineInquiry.PlanaryId);
                         }
                         else
                         {
@@ -807,12 +807,12 @@ namespace PlanaryAutoCAD
 
         private PlanaryFilledRegion ConvertToPlanaryFilledRegion(HatchSelection inquiry)
         {
-            return ConvertToPlanaryFilledRegion(inquiry.Description, inquiry.Boundary, inquiry.Hatch, inquiry.Transform, inquiry.Ids);
+            return ConvertToPlanaryFilledRegion(inquiry.PlanaryId, inquiry.Boundary, inquiry.Hatch, inquiry.Transform, inquiry.BlockIds);
         }
 
         private PlanaryLine ConvertToPlanaryLine(LineSelection inquiry)
         {
-            return ToPlanaryLine(inquiry, inquiry.Ids);
+            return ToPlanaryLine(inquiry, inquiry.BlockIds);
         }
 
         private PlanaryFilledRegion ConvertToPlanaryFilledRegion(string planaryId, Curve curve, Hatch hatch, Matrix3d matrix3d, List<long> blockIds)
@@ -1133,12 +1133,12 @@ namespace PlanaryAutoCAD
                 var existingFilledRegion = PlanaryFilledRegions.Where(planaryFilledRegionInquiry =>
                     (selectedCurve != null
                     && selectedCurve == planaryFilledRegionInquiry.Boundary
-                    && expectedPlanaryTabId == planaryFilledRegionInquiry.Name
-                    && selectedBlockIds.SequenceEqual(planaryFilledRegionInquiry.Ids))
+                    && expectedPlanaryTabId == planaryFilledRegionInquiry.PlanaryTabId
+                    && selectedBlockIds.SequenceEqual(planaryFilledRegionInquiry.BlockIds))
                     || (selectedHatch != null
                     && selectedHatch == planaryFilledRegionInquiry.Hatch
-                    && expectedPlanaryTabId == planaryFilledRegionInquiry.Name
-                    && selectedBlockIds.SequenceEqual(planaryFilledRegionInquiry.Ids))
+                    && expectedPlanaryTabId == planaryFilledRegionInquiry.PlanaryTabId
+                    && selectedBlockIds.SequenceEqual(planaryFilledRegionInquiry.BlockIds))
                 ).FirstOrDefault();
                 if (existingFilledRegion != null)
                 {
@@ -1953,11 +1953,11 @@ namespace PlanaryAutoCAD
                 lock (PlanaryThreadLock)
                 {
                     PlanaryFilledRegions = PlanaryFilledRegions.Where(planaryFilledRegionInquiry =>
-                        planaryFilledRegionInquiry.Name != request.PlanaryTabId
-                        || !request.DeletedComponentPlanaryIds.Contains(planaryFilledRegionInquiry.Description)).ToList();
+                        planaryFilledRegionInquiry.PlanaryTabId != request.PlanaryTabId
+                        || !request.DeletedComponentPlanaryIds.Contains(planaryFilledRegionInquiry.PlanaryId)).ToList();
                     PlanaryLines = PlanaryLines.Where(planaryLineInquiry =>
-                        planaryLineInquiry.Name != request.PlanaryTabId
-                        || !request.DeletedComponentPlanaryIds.Contains(planaryLineInquiry.Description)).ToList();
+                        planaryLineInquiry.PlanaryTabId != request.PlanaryTabId
+                        || !request.DeletedComponentPlanaryIds.Contains(planaryLineInquiry.PlanaryId)).ToList();
                 }
             };
             uiControl.Invoke(invoker);

@@ -13,11 +13,11 @@ namespace RenroRix.PlanaryAutoCAD.Common
     /// </summary>
     public class HatchSelection
     {
-        public string Name { get; set; }
+        public string PlanaryTabId { get; set; }
 
-        public string Description { get; set; }
+        public string PlanaryId { get; set; }
 
-        public List<long> Ids { get; set; }
+        public List<long> BlockIds { get; set; }
 
         public Hatch Hatch { get; set; }
 
@@ -25,11 +25,11 @@ namespace RenroRix.PlanaryAutoCAD.Common
 
         public Matrix3d Transform { get; set; }
 
-        public HatchSelection(string name, string description, List<long> ids, Hatch hatch, Curve boundary, Matrix3d transform)
+        public HatchSelection(string planaryTabId, string planaryId, List<long> blockIds, Hatch hatch, Curve boundary, Matrix3d transform)
         {
-            this.Name = name;
-            this.Description = description;
-            this.Ids = ids;
+            this.PlanaryTabId = planaryTabId;
+            this.PlanaryId = planaryId;
+            this.BlockIds = blockIds;
             this.Hatch = hatch;
             this.Boundary = boundary;
             this.Transform = transform;

@@ -13,21 +13,21 @@ namespace RenroRix.PlanaryAutoCAD.Common
     /// </summary>
     public class LineSelection
     {
-        public string Name { get; set; }
+        public string PlanaryTabId { get; set; }
 
-        public string Description { get; set; }
+        public string PlanaryId { get; set; }
 
-        public List<long> Ids { get; set; }
+        public List<long> BlockIds { get; set; }
 
         public Line Line { get; set; }
 
         public Matrix3d Transform { get; set; }
 
-        public LineSelection(string name, string description, List<long> ids, Line line, Matrix3d transform)
+        public LineSelection(string planaryTabId, string planaryId, List<long> blockIds, Line line, Matrix3d transform)
         {
-            this.Name = name;
-            this.Description = description;
-            this.Ids = ids;
+            this.PlanaryTabId = planaryTabId;
+            this.PlanaryId = planaryId;
+            this.BlockIds = blockIds;
             this.Line = line;
             this.Transform = transform;
         }
