@@ -46,8 +46,8 @@ namespace RenroRix.PlanaryInterface
             byte[] imageBytes = Convert.FromBase64String(data.PreviewImageBase64);
 			File.WriteAllBytes(imagePath, imageBytes);
 			string saveOnlyPath = Path.Combine(folderPath, fileName + Properties.Resources.xlsxExtension);
-			var dfirectoryPath = System.Reflection.Assembly.GetAssembly(typeof(GenerateExcel)).Location;
-			var location = Path.GetDirectoryName(dfirectoryPath);
+			var assemblyPath = System.Reflection.Assembly.GetAssembly(typeof(GenerateExcel)).Location;
+			var location = Path.GetDirectoryName(assemblyPath);
 			// The resource path is appended straight to the assembly folder, which has no trailing
 			// separator. The resource value must therefore begin with one.
 			using (var workbook = new XLWorkbook(location + Properties.Resources.volumeBreakdownTemplate))

@@ -561,7 +561,7 @@ namespace PlanaryAutoCAD
                 PlanaryLines = PlanaryLines.Where(planaryLineInquiry => !idsOnLineStartUpdate.Contains(planaryLineInquiry.PlanaryId)).ToList();
 
                 var filledRegions = new List<Polyline>();
-                var lineMarkedForDeletion = new List<Line>();
+                var lines = new List<Line>();
                 var filledRegionHatches = new List<Hatch>();
                 if (e.DBObject is Polyline)
                 {
@@ -635,7 +635,7 @@ namespace PlanaryAutoCAD
                     }
                     else
                     {
-                        lineMarkedForDeletion.Add(targetLine.Line);
+                        lines.Add(targetLine.Line);
                     }
                 }
 
@@ -648,7 +648,7 @@ namespace PlanaryAutoCAD
                     BlockReference br = (BlockReference)e.DBObject;
                     blockReferenceMatrix = br.CompoundObjectTransform;
                     CollectEntities(br.BlockTableRecord, filledRegions, filledRegionHatches,
-                        lineMarkedForDeletion);
+                        lines);
                 }
 
                 bool regenRequired = false;
@@ -734,10 +734,10 @@ namespace PlanaryAutoCAD
                     )
                 ).ToList();
 
-                foreach (var paranaryLine in lineMarkedForDeletion)
+                foreach (var line in lines)
                 {
                     var lineInquiry = PlanaryLines.Where(
-                        planaryLineInquiry => planaryLineInquiry.Line == paranaryLine
+                        planaryLineInquiry => planaryLineInquiry.Line == line
                         ).FirstOrDefault();
                     if (lineInquiry != null)
                     {
@@ -1235,13 +1235,11 @@ namespace PlanaryAutoCAD
                         {
                             foreach (ObjectId objId in objectIdCollection)
                             {
-                                var curve2 = tr2.GetObject(objId, OpenMode.ForRead) as Curve;
-                                selectedCurve = curve2;
+                                selectedCurve = tr2.GetObject(objId, OpenMode.ForRead) as Curve;
                             }
                             if (foundHatchId != default(ObjectId))
                             {
-                                var hatch2 = tr2.GetObject(foundHatchId, OpenMode.ForRead) as Hatch;
-                                foundHatch = hatch2;
+                                foundHatch = tr2.GetObject(foundHatchId, OpenMode.ForRead) as Hatch;
                             }
                             tr2.Commit();
                         }
@@ -1272,8 +1270,7 @@ namespace PlanaryAutoCAD
                 var hatchLoop = hatch.GetLoopAt(i);
                 if (hatchLoop.Polyline != null)
                 {
-                    var vc = hatchLoop.Polyline;
-                    numberOfLoop += vc.Count;
+                    numberOfLoop += hatchLoop.Polyline.Count;
                 }
             }
             return numberOfLoop;
@@ -1590,20 +1587,19 @@ namespace PlanaryAutoCAD
             }
             foreach (var element in dBObjects)
             {
-                Entity paramFilledRegion = (Entity)element;
-                if (paramFilledRegion is Polyline)
+                if (element is Polyline)
                 {
-                    blockReferencePolylines.Add(paramFilledRegion as Polyline);
+                    blockReferencePolylines.Add(element as Polyline);
                 }
 
-                if (paramFilledRegion is Hatch)
+                if (element is Hatch)
                 {
-                    blockReferenceHatches.Add(paramFilledRegion as Hatch);
+                    blockReferenceHatches.Add(element as Hatch);
                 }
 
-                if (paramFilledRegion is Line)
+                if (element is Line)
                 {
-                    blockReferenceLines.Add(paramFilledRegion as Line);
+                    blockReferenceLines.Add(element as Line);
                 }
             }
         }
@@ -1660,7 +1656,7 @@ namespace PlanaryAutoCAD
             this.AutoCadDocument.Database.ObjectErased -= this.CurrentDatabase_ObjectErased;
             this.AutoCadDocument.Database.BeginDeepCloneTranslation -= this.Database_BeginDeepCloneTranslation;
             AssemblyResolver.Unregister();
-            Thread thread1 = new Thread(delegate ()
+            Thread thread = new Thread(delegate ()
             {
                 lock (this.PlanaryThreadLock)
                 {
@@ -1675,7 +1671,7 @@ namespace PlanaryAutoCAD
                     }
                 }
             });
-            thread1.Start();
+            thread.Start();
         }
         /// <summary>
         /// Resolves a handle to a curve or hatch in this drawing. It returns null for unknown
