@@ -379,8 +379,8 @@ namespace RenroRix.PlanaryInterface
 							cell.Value = land.Name;
 							cell.Style.Fill.BackgroundColor = XLColor.FromHtml(colorLand);
 							cell.Style.Border.SetOutsideBorder(XLBorderStyleValues.Thin);
-							var cella2 = detailSheet.Row(firstRow).Cell(2);
-							cella2.Value = land.AreaOrAmount;
+							var areaCell = detailSheet.Row(firstRow).Cell(2);
+							areaCell.Value = land.AreaOrAmount;
 						}
 						else
 						{
@@ -390,8 +390,8 @@ namespace RenroRix.PlanaryInterface
 							cell.Value = land.Name;
 							cell.Style.Fill.BackgroundColor = XLColor.FromHtml(colorLand);
 							cell.Style.Border.SetOutsideBorder(XLBorderStyleValues.Thin);
-							var cella2 = detailSheet.Row(firstRow).Cell(2);
-							cella2.Value = land.AreaOrAmount;
+							var areaCell = detailSheet.Row(firstRow).Cell(2);
+							areaCell.Value = land.AreaOrAmount;
 						}
 						firstRow++;
 					}

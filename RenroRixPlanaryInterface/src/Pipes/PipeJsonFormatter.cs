@@ -18,17 +18,15 @@ namespace RenroRix.PlanaryInterface.Pipes
 		/// Expects UTF-16 JSON, matching Serialize below; a peer sending UTF-8 would not parse.
 		/// Empty input throws JsonException.
 		/// </summary>
-		public T Deserialize<T>(byte[] x)
+		public T Deserialize<T>(byte[] bytes)
 		{
-			var as1 = System.Text.Encoding.Unicode.GetString(x, 0, x.Length);
-			var by = System.Text.Json.JsonSerializer.Deserialize<T>(as1, Options);
-			return by;
+			var json = System.Text.Encoding.Unicode.GetString(bytes, 0, bytes.Length);
+			return System.Text.Json.JsonSerializer.Deserialize<T>(json, Options);
 		}
-		public byte[] Serialize(object x)
+		public byte[] Serialize(object obj)
 		{
-			var as1 = System.Text.Json.JsonSerializer.Serialize(x, Options);
-			var by = System.Text.Encoding.Unicode.GetBytes(as1);
-			return by;
+			var json = System.Text.Json.JsonSerializer.Serialize(obj, Options);
+			return System.Text.Encoding.Unicode.GetBytes(json);
 		}
 	}
 }
