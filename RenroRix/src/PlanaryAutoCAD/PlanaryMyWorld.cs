@@ -133,12 +133,7 @@ namespace PlanaryAutoCAD
                             var ObjId = FindObjectId(element.ObjectId);
                             if (ObjId == default(ObjectId))
                             {
-                                var item = PlanaryFilledRegions.Where(fillRegion => fillRegion == planaryFilledRegionInquiry).FirstOrDefault();
-
-                                if (item != null)
-                                {
-                                    filledRegionMarkedForDeletion.Add(item);
-                                }
+                                filledRegionMarkedForDeletion.Add(planaryFilledRegionInquiry);
                             }
                             else
                             {
@@ -175,8 +170,7 @@ namespace PlanaryAutoCAD
                             var ObjId = FindObjectId(planaryLineInquiry.Line.ObjectId);
                             if (ObjId == default(ObjectId))
                             {
-                                var item = PlanaryLines.Where(lineInquiry => lineInquiry == planaryLineInquiry).FirstOrDefault();
-                                if (item != null) lineMarkedForDeletion.Add(item);
+                                lineMarkedForDeletion.Add(planaryLineInquiry);
                             }
                             else
                             {
